@@ -516,7 +516,7 @@ namespace CalveVik
         }
 
         static System.Collections.Generic.List<string> CREATETABLE_FIELDLIST = new List<string>();
-        static void CREATETABLE_ADDFIELD(string FIELDNAME, string TYPE, bool PRIMARYKEY, bool AUTOINCREMENT)
+        public static void CREATETABLE_ADDFIELD(string FIELDNAME, string TYPE, bool PRIMARYKEY, bool AUTOINCREMENT)
         {
             if (TYPE == "int")
                 TYPE = "integer";
@@ -541,12 +541,12 @@ namespace CalveVik
             CREATETABLE_FIELDLIST.Add(s);
         }
 
-        static void CREATETABLE_ADDFIELD(string NAME, string TYPE)
+        public static void CREATETABLE_ADDFIELD(string NAME, string TYPE)
         {
             CREATETABLE_ADDFIELD(NAME, TYPE, false, false);
         }
 
-        static bool CREATETABLE(string TABLENAME, bool DROP)
+        public static bool CREATETABLE(string TABLENAME, bool DROP)
         {
             string fldlist = "";
 

@@ -1,7 +1,6 @@
 using System;
 
 
-using LAF;
 using Xamarin.Essentials;
 using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;

@@ -4,6 +4,46 @@ namespace WelraLin
 {
     public partial class pg_settings_notf : ContentPage
     {
+        private Button btn_back;
+        private Label lbl_title;
+        private Label lbl_aracisim;
+        private Label lbl_kontakacildi;
+        private Label lbl_kontakacildi_detay;
+        private Button btn_kontakacildi;
+        private Label lbl_kontakkapandi;
+        private Label lbl_kontakkapandi_detay;
+        private Button btn_kontakkapandi;
+        private Label lbl_hizasimi;
+        private Label lbl_hizasimi_detay;
+        private Button btn_hizasimi;
+        private Label lbl_kontaksizhareket;
+        private Label lbl_kontaksizhareket_detay;
+        private Button btn_kontaksizhareket;
+        private Label lbl_sarsinti;
+        private Label lbl_sarsinti_detay;
+        private Button btn_sarsinti;
+        private Label lbl_alangiris;
+        private Label lbl_alangiris_detay;
+        private Button btn_alangiris;
+        private Label lbl_alancikis;
+        private Label lbl_alancikis_detay;
+        private Button btn_alancikis;
+        private Label lbl_batarya;
+        private Label lbl_batarya_detay;
+        private Button btn_batarya;
+        private Label lbl_sicaklikalt;
+        private Label lbl_sicaklikalt_detay;
+        private Button btn_sicaklikalt;
+        private Label lbl_sicaklikust;
+        private Label lbl_sicaklikust_detay;
+        private Button btn_sicaklikust;
+        private Label lbl_uyelik;
+        private Label lbl_uyelik_detay;
+        private Button btn_uyelik;
+        private Label lbl_sistem;
+        private Label lbl_sistem_detay;
+        private Button btn_sistem;
+
         private void InitializeComponent()
         {
             SetValue(Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.UseSafeAreaProperty, true);

@@ -678,7 +678,7 @@ namespace WelraLin
             });
         }
 
-        static string baseUri = "https://maps.googleapis.com/maps/api/geocode/xml?latlng={0},{1}&key=YOUR_GOOGLE_MAPS_API_KEY";
+        internal static string baseUri = "https://maps.googleapis.com/maps/api/geocode/xml?latlng={0},{1}&key=YOUR_GOOGLE_MAPS_API_KEY";
 
         private async void Btn_detay_Clicked(object sender, EventArgs e)
         {

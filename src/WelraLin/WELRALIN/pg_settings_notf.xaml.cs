@@ -10,6 +10,7 @@ namespace WelraLin
 
         private int ARACID;
         private string ARACISIM;
+        public delegate void tREFRESHROW(int ARACID, string BILGI);
         public tREFRESHROW DOREFRESHROW;
 
         private string KONTAKACILDI_SES = "N0";

@@ -1,5 +1,3 @@
-using led;
-using leddb;
 using SimpleAdo;
 using System;
 using System.Collections.Generic;
@@ -77,7 +75,7 @@ namespace CalveVik
         {
             DataTable dt;
             if (DT == null)
-                dt = leddb.leddb.DBQUERY(SQLCODE);
+                dt = leddb.DBQUERY(SQLCODE);
             else
                 dt = DT;
             

@@ -10,9 +10,9 @@ namespace WelraLin
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class pg_trackhistory_multi : ContentPage
     {
-        private int ARACID;
-        private DateTime TARIH1 = DateTime.Today;
-        private DateTime TARIH2 = DateTime.Today;
+        protected int ARACID;
+        protected DateTime TARIH1 = DateTime.Today;
+        protected DateTime TARIH2 = DateTime.Today;
         private DataTable DT;
         private Pin PIN;
         private int DTINDEX;
@@ -41,7 +41,7 @@ namespace WelraLin
         }
 
 
-        async System.Threading.Tasks.Task<bool> load()
+        protected async System.Threading.Tasks.Task<bool> load()
         {
 
             CalveVik.leddlg.WAIT_SHOW(this, "Konum Geçmişi Alınıyor");
@@ -245,6 +245,17 @@ namespace WelraLin
             await Navigation.PopModalAsync(true);
         }
 
+        protected virtual async void TARIHDEGISTIR()
+        {
+            if (!await CalveVik.pg_dlg_dateinterval.EXEC("Tarih Aralığı", "", TARIH1, TARIH2, Navigation))
+            {
+                return;
+            }
+            TARIH1 = CalveVik.pg_dlg_dateinterval.GETRESULT1();
+            TARIH2 = CalveVik.pg_dlg_dateinterval.GETRESULT2();
+            load();
+        }
+
         private async void Btn_options_Clicked(object sender, EventArgs e)
         {
             CalveVik.led.SINGLESELECT_CLEAR();
@@ -258,13 +269,7 @@ namespace WelraLin
             string o = CalveVik.led.SINGLESELECT_GETRESULT();
             if (o == "D")
             {
-                if (!await CalveVik.pg_dlg_dateinterval.EXEC("Tarih Aralığı", "", TARIH1, TARIH2, Navigation))
-                {
-                    return;
-                }
-                TARIH1 = CalveVik.pg_dlg_dateinterval.GETRESULT1();
-                TARIH2 = CalveVik.pg_dlg_dateinterval.GETRESULT2();
-                load();
+                TARIHDEGISTIR();
             }
             else if (o=="F")
             {

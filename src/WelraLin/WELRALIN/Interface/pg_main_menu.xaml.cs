@@ -1,4 +1,3 @@
-using LAFAPP;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
