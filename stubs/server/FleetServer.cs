@@ -495,7 +495,9 @@ namespace WelraLin.Server
             var t = Table("TARIHSAAT:datetime,ENLEM:int,BOYLAM:int,YUKSEKLIK:int,HIZ:int,KONTAK:bool,MESAFE:int");
             double km = 0;
             Rec prev = null;
-            foreach (var r in RecsInRange(c, vehicle, from.Date, to.Date.AddDays(1)).Where(r => r.Fix))
+            var recs = RecsInRange(c, vehicle, from.Date, to.Date.AddDays(1));
+            if (!recs.Any(r => r.Speed > 0)) return t; // no movement in the range: no route
+            foreach (var r in recs.Where(r => r.Fix))
             {
                 if (prev != null) km += Geo.Km(prev.Lat, prev.Lng, r.Lat, r.Lng);
                 prev = r;
