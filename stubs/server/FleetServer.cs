@@ -165,7 +165,7 @@ namespace WelraLin.Server
                 case "CHECK":
                     return Result("CHECK", ("RESULT", "true"), ("SERVERTIME", Iso(DateTime.Now)));
                 case "LOGIN":
-                    return Login(Arg("LICENCEKEY"), Arg("USERNAME"), Arg("PASSWORD"), ip);
+                    return Login(Arg("LICENCEKEY"), Arg("USERNAME"), Arg("PASSWORD"), Arg("UDID"), ip);
                 case "CALLXML":
                     return CallXml(Arg("LICENCEKEY"), Arg("TOKEN"), Arg("KEYFUNCTION"), Arg("PARAMETERXML"), ip);
                 default:
@@ -192,7 +192,7 @@ namespace WelraLin.Server
 
         // ---------------------------------------------------------------- LOGIN
 
-        string Login(string licence, string username, string password, string ip)
+        string Login(string licence, string username, string password, string udid, string ip)
         {
             var now = DateTime.Now;
             string Refuse(string message) => Result("LOGIN", ("ERROR", "true"), ("ERRORMESSAGE", message), ("INFOMESSAGE", ""),
@@ -207,7 +207,7 @@ namespace WelraLin.Server
             string token = Guid.NewGuid().ToString().ToUpperInvariant();
             string last = Db.S(user, "SONGIRIS");
             string lastText = last == "" ? "" : Db.Parse(last).ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
-            Db.Exec(c, "UPDATE kullanici SET TOKEN = @p0, SONGIRIS = @p1 WHERE ID = @p2", token, Db.Fmt(now), Db.I(user, "ID"));
+            Db.Exec(c, "UPDATE kullanici SET TOKEN = @p0, SONGIRIS = @p1, UDID = @p2 WHERE ID = @p3", token, Db.Fmt(now), udid, Db.I(user, "ID"));
             return Result("LOGIN", ("ERROR", "false"), ("ERRORMESSAGE", ""), ("INFOMESSAGE", "Hoş geldiniz, " + Db.S(user, "ADSOYAD")),
                 ("TOKEN", token), ("COMPANY", Db.S(lic, "FIRMA")), ("USER", Db.S(user, "ADSOYAD")), ("IPADDRESS", ip),
                 ("SERVERTIME", Iso(now)), ("LASTLOGIN", lastText), ("USERID", Db.I(user, "ID").ToString(CultureInfo.InvariantCulture)));
