@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Microsoft.Data.Sqlite;
 using Xamarin.Forms;
 
 namespace WelraLin.Tests
@@ -144,6 +145,24 @@ namespace WelraLin.Tests
 
         // the pick of an action sheet (SINGLESELECT_EXEC) by its title
         public void Pick(string title, string caption) => Answer(title, caption);
+
+        // rows of a query on an SQLite file: the server's data or the app's local database
+        public static List<object[]> Query(string file, string sql, params object[] args)
+        {
+            using (var connection = new SqliteConnection("Data Source=" + file + ";Pooling=False"))
+            {
+                connection.Open();
+                var command = connection.CreateCommand();
+                command.CommandText = sql;
+                for (int i = 0; i < args.Length; i++) command.Parameters.AddWithValue("@p" + i, args[i]);
+                var rows = new List<object[]>();
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read()) { var row = new object[reader.FieldCount]; reader.GetValues(row); rows.Add(row); }
+                return rows;
+            }
+        }
+
+        public List<object[]> ServerQuery(string sql, params object[] args) => Query(Server.DatabasePath, sql, args);
 
         public void Dispose()
         {

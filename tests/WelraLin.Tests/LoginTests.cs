@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using CalveVik;
-using Microsoft.Data.Sqlite;
 using Xamarin.Forms;
 using Xunit;
 
@@ -15,22 +14,7 @@ namespace WelraLin.Tests
     {
         const string PASSWORDKEY = "WELRALIN_REMEMBERME_PASSWORD";
 
-        // the first column of a query on an SQLite file (the server's data or the app's local database)
-        static List<object> Column(string file, string sql)
-        {
-            var values = new List<object>();
-            using (var c = new SqliteConnection("Data Source=" + file + ";Pooling=False"))
-            {
-                c.Open();
-                var cmd = c.CreateCommand();
-                cmd.CommandText = sql;
-                using (var r = cmd.ExecuteReader())
-                    while (r.Read()) values.Add(r.GetValue(0));
-            }
-            return values;
-        }
-
-        static object ServerValue(AppRun run, string sql) => Column(run.Server.DatabasePath, sql).FirstOrDefault();
+        static object ServerValue(AppRun run, string sql) => run.ServerQuery(sql).FirstOrDefault()?[0];
 
         static string Udid(AppRun run) => ServerValue(run, "SELECT UDID FROM kullanici WHERE ID = 1") as string;
 
@@ -91,7 +75,7 @@ namespace WelraLin.Tests
                 Assert.Equal("12345_2", Com.OneSignal.OneSignal.Current.ExternalUserId);
                 string db = Path.Combine(run.Home, "Documents", "WELRALIN_DB_12345_mehmet");
                 Assert.True(File.Exists(db), db);
-                Assert.Equal(new object[] { "CONST", "bildirim", "refreshlog" }, Column(db, "SELECT name FROM sqlite_master WHERE type = 'table' AND name IN ('CONST', 'refreshlog', 'bildirim') ORDER BY name"));
+                Assert.Equal(new object[] { "CONST", "bildirim", "refreshlog" }, AppRun.Query(db, "SELECT name FROM sqlite_master WHERE type = 'table' AND name IN ('CONST', 'refreshlog', 'bildirim') ORDER BY name").Select(r => r[0]));
             }
         }
 

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using CalveVik;
-using Microsoft.Data.Sqlite;
 using Xamarin.Forms;
 using Xamarin.Forms.GoogleMaps;
 using Xunit;
@@ -22,29 +21,14 @@ namespace WelraLin.Tests
             { 4, ("Park Halinde (", "G_GRAY") }, { 5, ("Konum Alınamıyor", "G_ALRM") }, { 6, ("Park Halinde (", "G_GRAY") },
         };
 
-        static List<object[]> Query(AppRun run, string sql, params object[] args)
-        {
-            using (var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = run.Server.DatabasePath, Pooling = false }.ToString()))
-            {
-                c.Open();
-                var cmd = c.CreateCommand();
-                cmd.CommandText = sql;
-                for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
-                var rows = new List<object[]>();
-                using (var r = cmd.ExecuteReader())
-                    while (r.Read()) { var row = new object[r.FieldCount]; r.GetValues(row); rows.Add(row); }
-                return rows;
-            }
-        }
-
         // a position as the vehicle's device reports it, a little ahead so the next refresh takes it
         static void Report(AppRun run, int vehicle, double lat, double lng, int speed) =>
-            Query(run, "INSERT INTO konum(ARACID,TARIHSAAT,LAT,LNG,HIZ,KONTAK) VALUES(@p0,@p1,@p2,@p3,@p4,1)",
+            run.ServerQuery("INSERT INTO konum(ARACID,TARIHSAAT,LAT,LNG,HIZ,KONTAK) VALUES(@p0,@p1,@p2,@p3,@p4,1)",
                 vehicle, DateTime.Now.AddSeconds(2).ToString("yyyy-MM-dd HH:mm:ss"), lat, lng, speed);
 
         // the server's last fix of a vehicle: LAT, LNG, YUKSEKLIK
         static object[] Fix(AppRun run, int vehicle) =>
-            Query(run, "SELECT LAT, LNG, YUKSEKLIK FROM konum WHERE ARACID=@p0 AND GPSFIX<>0 AND LAT IS NOT NULL ORDER BY TARIHSAAT DESC, ID DESC LIMIT 1", vehicle)[0];
+            run.ServerQuery("SELECT LAT, LNG, YUKSEKLIK FROM konum WHERE ARACID=@p0 AND GPSFIX<>0 AND LAT IS NOT NULL ORDER BY TARIHSAAT DESC, ID DESC LIMIT 1", vehicle)[0];
 
         static Position At(double lat, double lng) => new Position(Math.Round(lat * 1e6) / 1e6, Math.Round(lng * 1e6) / 1e6);
 
@@ -53,7 +37,7 @@ namespace WelraLin.Tests
             "Enlem: " + At(lat, lng).Latitude + "K | Boylam:" + At(lat, lng).Longitude + "D | Yükseklik:" + (height > 0 ? height + "m" : "-");
 
         static string Nearest(AppRun run, double lat, double lng) =>
-            (string)Query(run, "SELECT ADRES FROM yer ORDER BY (LAT-@p0)*(LAT-@p0)+(LNG-@p1)*(LNG-@p1) LIMIT 1", lat, lng)[0][0];
+            (string)run.ServerQuery("SELECT ADRES FROM yer ORDER BY (LAT-@p0)*(LAT-@p0)+(LNG-@p1)*(LNG-@p1) LIMIT 1", lat, lng)[0][0];
 
         // the name of the map icon (as the app loaded them from the embedded images) that a pin shows
         static string IconOf(pg_main main, Stream stream) =>
@@ -63,7 +47,7 @@ namespace WelraLin.Tests
         static T Descendant<T>(Element element) where T : Element =>
             element as T ?? element.LogicalChildren.Select(Descendant<T>).FirstOrDefault(c => c != null);
 
-        static int Moving(AppRun run) => Convert.ToInt32(Query(run, "SELECT COUNT(*) FROM konum k WHERE HIZ > 0 AND ID = " +
+        static int Moving(AppRun run) => Convert.ToInt32(run.ServerQuery("SELECT COUNT(*) FROM konum k WHERE HIZ > 0 AND ID = " +
             "(SELECT ID FROM konum WHERE ARACID = k.ARACID ORDER BY TARIHSAAT DESC, ID DESC LIMIT 1)")[0][0]);
 
         [Fact]
@@ -75,7 +59,7 @@ namespace WelraLin.Tests
                 var loaded = Stopwatch.StartNew();
                 run.UI(() => run.App.SendSleep()); // asleep from the start: the refresh must skip until the app resumes
                 var map = run.Find<Map>(main, "map");
-                var vehicles = Query(run, "SELECT ID, KOD, ISIM FROM arac ORDER BY ID");
+                var vehicles = run.ServerQuery("SELECT ID, KOD, ISIM FROM arac ORDER BY ID");
                 var pins = run.UI(() => map.Pins.ToList());
                 Assert.Equal(vehicles.Count, pins.Count);
                 foreach (var v in vehicles)
@@ -88,7 +72,7 @@ namespace WelraLin.Tests
                 }
                 Assert.Equal("Toplam Araç:" + vehicles.Count + " | Hareketli Araç:" + Moving(run), run.Text(main, "lbl_altbilgi"));
                 Assert.Equal(vehicles.Count, run.Items(run.UI(() => pg_main_menu.ME)).Count);
-                run.Until(() => Query(run, "SELECT ONESIGNALUSER FROM kullanici WHERE ID=1")[0][0] as string == Com.OneSignal.OneSignal.Current.DeviceId, "push id kaydedildi");
+                run.Until(() => run.ServerQuery("SELECT ONESIGNALUSER FROM kullanici WHERE ID=1")[0][0] as string == Com.OneSignal.OneSignal.Current.DeviceId, "push id kaydedildi");
 
                 // asleep: the 10-second refresh skips, so a reported position waits
                 var pin2 = pins.Single(p => p.Label == "34 FLT 102");
@@ -116,14 +100,14 @@ namespace WelraLin.Tests
             {
                 var main = run.LoggedIn();
                 var menu = run.UI(() => pg_main_menu.ME);
-                var vehicles = Query(run, "SELECT ID, KOD, ISIM, GRUP, MARKA, MODEL FROM arac").OrderBy(v => (string)v[2]).ToList();
+                var vehicles = run.ServerQuery("SELECT ID, KOD, ISIM, GRUP, MARKA, MODEL FROM arac").OrderBy(v => (string)v[2]).ToList();
                 var rows = run.Rows(menu);
                 Assert.Equal(vehicles.Count, rows.Count);
                 for (int i = 0; i < rows.Count; i++)
                 {
                     int id = Convert.ToInt32(vehicles[i][0]);
                     Assert.StartsWith(string.Join(" | ", vehicles[i][1], vehicles[i][2], vehicles[i][3], vehicles[i][4] + "/" + vehicles[i][5], NOW[id].Status), rows[i]);
-                    if (id == 3) Assert.EndsWith("\nSicaklik : " + Query(run, "SELECT SICAKLIK FROM konum WHERE ARACID=3 AND SICAKLIK IS NOT NULL ORDER BY TARIHSAAT DESC LIMIT 1")[0][0] + " °C", rows[i]);
+                    if (id == 3) Assert.EndsWith("\nSicaklik : " + run.ServerQuery("SELECT SICAKLIK FROM konum WHERE ARACID=3 AND SICAKLIK IS NOT NULL ORDER BY TARIHSAAT DESC LIMIT 1")[0][0] + " °C", rows[i]);
                     else Assert.DoesNotContain("Sicaklik", rows[i]);
                 }
                 Assert.Equal(vehicles.Count + " Araç", run.Text(menu, "lbl_rowcount"));
@@ -151,7 +135,7 @@ namespace WelraLin.Tests
                 run.Until(() => menu.FindByName<Label>("lbl_rowcount").Text == vehicles.Count + " Araç", "arama temizlendi");
 
                 var picker = run.Find<Picker>(menu, "cmb_grup");
-                var groups = Query(run, "SELECT GRUP FROM arac ORDER BY ID").Select(g => (string)g[0]).Distinct();
+                var groups = run.ServerQuery("SELECT GRUP FROM arac ORDER BY ID").Select(g => (string)g[0]).Distinct();
                 Assert.Equal(new[] { "[Tüm Araçlar]", "[Hareket Halindeki Araçlar]" }.Concat(groups), run.UI(() => picker.Items.ToList()));
                 run.UI(() => picker.SelectedIndex = 1);
                 Assert.Equal(n + "1 Görünen", run.Text(menu, "lbl_rowcount"));
@@ -188,7 +172,7 @@ namespace WelraLin.Tests
                 Assert.Equal("Honda / PCX 125", run.Text(main, "lbl_detay_aracmarkamodel"));
                 Assert.StartsWith(NOW[6].Status, run.Text(main, "lbl_detay_durum"));
                 Assert.Equal(Line((double)fix[0], (double)fix[1], (long)fix[2]), run.Text(main, "lbl_detay_konum"));
-                var bat = Query(run, "SELECT BAT, BATSARJ, TARIHSAAT FROM konum WHERE ARACID=6 AND BAT IS NOT NULL ORDER BY TARIHSAAT DESC, ID DESC LIMIT 1")[0];
+                var bat = run.ServerQuery("SELECT BAT, BATSARJ, TARIHSAAT FROM konum WHERE ARACID=6 AND BAT IS NOT NULL ORDER BY TARIHSAAT DESC, ID DESC LIMIT 1")[0];
                 Assert.Equal("Batarya Seviyesi : %" + bat[0] + ((long)bat[1] != 0 ? " Şarj Oluyor" : "") + " ("
                     + DateTime.ParseExact((string)bat[2], "yyyy-MM-dd HH:mm:ss", null).ToString("dd.MM.yyyy HH:mm:ss") + ")", run.Text(main, "lbl_detay_batarya"));
                 Assert.False(run.Find<Label>(main, "lbl_detay_sicaklik").IsVisible);
@@ -199,7 +183,7 @@ namespace WelraLin.Tests
                 Tap("34 FRG 203");
                 Assert.Equal("34 FRG 203", run.Text(main, "lbl_detay_arackod"));
                 Assert.Equal("Batarya Seviyesi : Bilinmiyor", run.Text(main, "lbl_detay_batarya"));
-                var temp = Query(run, "SELECT SICAKLIK FROM konum WHERE ARACID=3 AND SICAKLIK IS NOT NULL ORDER BY TARIHSAAT DESC LIMIT 1")[0][0];
+                var temp = run.ServerQuery("SELECT SICAKLIK FROM konum WHERE ARACID=3 AND SICAKLIK IS NOT NULL ORDER BY TARIHSAAT DESC LIMIT 1")[0][0];
                 Assert.Equal("Sıcaklık : " + temp + " °C", run.Text(main, "lbl_detay_sicaklik"));
                 Assert.True(run.Find<Label>(main, "lbl_detay_sicaklik").IsVisible);
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Microsoft.Data.Sqlite;
 using Xamarin.Forms;
 using Xamarin.Forms.GoogleMaps;
 using Xunit;
@@ -16,25 +15,11 @@ public class RouteTests
     static string D(int before) => Day(before).ToString("dd.MM.yyyy");
     static string DT(DateTime t) => t.ToString("dd.MM.yyyy HH:mm:ss");
 
-    // rows of a query on the server's database
-    static List<object[]> Query(AppRun run, string sql, params object[] args)
-    {
-        using var c = new SqliteConnection("Data Source=" + run.Server.DatabasePath + ";Pooling=False");
-        c.Open();
-        var cmd = c.CreateCommand();
-        cmd.CommandText = sql;
-        for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
-        var rows = new List<object[]>();
-        using var r = cmd.ExecuteReader();
-        while (r.Read()) { rows.Add(new object[r.FieldCount]); r.GetValues(rows[^1]); }
-        return rows;
-    }
-
     record Rec(DateTime T, double Lat, double Lng, bool On);
 
     // vehicle 1's positions with a fix over whole days, as the server stores them
     static List<Rec> Track(AppRun run, int before1, int before2) =>
-        Query(run, "SELECT TARIHSAAT, LAT, LNG, KONTAK FROM konum WHERE ARACID=1 AND GPSFIX=1 AND TARIHSAAT>=@p0 AND TARIHSAAT<@p1 ORDER BY TARIHSAAT, ID",
+        run.ServerQuery("SELECT TARIHSAAT, LAT, LNG, KONTAK FROM konum WHERE ARACID=1 AND GPSFIX=1 AND TARIHSAAT>=@p0 AND TARIHSAAT<@p1 ORDER BY TARIHSAAT, ID",
             Day(before1).ToString("yyyy-MM-dd"), Day(before2 - 1).ToString("yyyy-MM-dd"))
         .Select(r => new Rec(DateTime.Parse((string)r[0], CultureInfo.InvariantCulture), (double)r[1], (double)r[2], (long)r[3] != 0)).ToList();
 
@@ -171,7 +156,7 @@ public class RouteTests
         Option(run, main, "Web İzleme Bağlantısı Gönder");
         run.Pick("Bağlantı Geçerlilik Zamanı", "1 Saat");
         run.Answer("web izleme bağlantısı oluşturulacak", "Evet");
-        var link = run.Wait(() => Query(run, "SELECT UDID, ARACID, KULLANICIID, GONDERIMZAMAN, SONGECERLILIKZAMAN FROM izlemelink WHERE ID > 3").SingleOrDefault(), "bağlantı oluşturuldu");
+        var link = run.Wait(() => run.ServerQuery("SELECT UDID, ARACID, KULLANICIID, GONDERIMZAMAN, SONGECERLILIKZAMAN FROM izlemelink WHERE ID > 3").SingleOrDefault(), "bağlantı oluşturuldu");
         Assert.Equal(new object[] { 1L, 1L }, link[1..3]);
         DateTime created = DateTime.Parse((string)link[3], CultureInfo.InvariantCulture), end = DateTime.Parse((string)link[4], CultureInfo.InvariantCulture);
         Assert.Equal(TimeSpan.FromHours(1), end - created);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
-using Microsoft.Data.Sqlite;
 using Xamarin.Forms;
 using Xamarin.Forms.GoogleMaps;
 using Xunit;
@@ -35,7 +34,7 @@ namespace WelraLin.Tests
                 run.Tap(vehicles, run.Items(vehicles).Cast<DataRow>().Single(r => (string)r["ISIM"] == "Dağıtım Aracı 1"));
                 Shows(run, page, Newest(run, 50, vehicle: 1), "araç 1 bildirimleri");
 
-                Query(run, "INSERT INTO bildirim (ARACID, TARIHSAAT, TIP, ACIKLAMA) VALUES (1, @p0, 'K0', 'Yeni Kontak Açıldı')",
+                run.ServerQuery("INSERT INTO bildirim (ARACID, TARIHSAAT, TIP, ACIKLAMA) VALUES (1, @p0, 'K0', 'Yeni Kontak Açıldı')",
                     Db(DateTime.Now));
                 run.UI(() => page.FindByName<ListView>("lstView").SendRefreshing());
                 Shows(run, page, Newest(run, 50, vehicle: 1), "çekince yenilendi");
@@ -161,12 +160,12 @@ namespace WelraLin.Tests
             using (var run = new AppRun())
             {
                 var main = run.LoggedIn();
-                Query(run, "INSERT INTO izlemelink (UDID, ARACID, KULLANICIID, GONDERIMZAMAN, SONGECERLILIKZAMAN, IPTAL) VALUES ('u2', 3, 1, @p0, @p1, 0)",
+                run.ServerQuery("INSERT INTO izlemelink (UDID, ARACID, KULLANICIID, GONDERIMZAMAN, SONGECERLILIKZAMAN, IPTAL) VALUES ('u2', 3, 1, @p0, @p1, 0)",
                     Db(DateTime.Now), Db(DateTime.Now.AddHours(1)));
-                var valid = Query(run, "SELECT l.ID, l.GONDERIMZAMAN, l.SONGECERLILIKZAMAN, k.ADSOYAD, a.ISIM FROM izlemelink l JOIN kullanici k ON k.ID = l.KULLANICIID " +
+                var valid = run.ServerQuery("SELECT l.ID, l.GONDERIMZAMAN, l.SONGECERLILIKZAMAN, k.ADSOYAD, a.ISIM FROM izlemelink l JOIN kullanici k ON k.ID = l.KULLANICIID " +
                                        "JOIN arac a ON a.ID = l.ARACID WHERE l.IPTAL = 0 AND l.SONGECERLILIKZAMAN > @p0 ORDER BY l.GONDERIMZAMAN DESC, l.ID DESC",
                                        Db(DateTime.Now))
-                    .Select(r => (Id: r[0], Text: "Oluşturma Zamanı : " + Shown(r[1]) + "\nSon Geçerlilik Zamanı : " + Shown(r[2]) +
+                    .Select(r => (Id: r[0].ToString(), Text: "Oluşturma Zamanı : " + Shown(r[1]) + "\nSon Geçerlilik Zamanı : " + Shown(r[2]) +
                                                  "\nOluşturan Kullanıcı : " + r[3] + "\nİzlenen Araç : " + r[4])).ToList();
                 Assert.Equal(2, valid.Count);
 
@@ -179,7 +178,7 @@ namespace WelraLin.Tests
                 run.Pick("Seçenekler", "İzleme Linkini Pasif Et");
                 run.Answer("Pasif Edilecek", "Evet");
                 run.Until(() => run.Rows(page).SequenceEqual(new[] { valid[1].Text }), "link listeden çıktı");
-                Assert.Equal("1", Query(run, "SELECT IPTAL FROM izlemelink WHERE ID = @p0", valid[0].Id).Single()[0]);
+                Assert.Equal(1L, run.ServerQuery("SELECT IPTAL FROM izlemelink WHERE ID = @p0", valid[0].Id).Single()[0]);
             }
         }
 
@@ -200,33 +199,17 @@ namespace WelraLin.Tests
 
         // the notifications as the server holds them, newest first, as a row shows them
         static List<string> Newest(AppRun run, int limit, int vehicle = 0, string type = "") =>
-            Query(run, "SELECT b.TARIHSAAT, a.ISIM, b.ACIKLAMA FROM bildirim b JOIN arac a ON a.ID = b.ARACID WHERE (@p0 = 0 OR b.ARACID = @p0) " +
+            run.ServerQuery("SELECT b.TARIHSAAT, a.ISIM, b.ACIKLAMA FROM bildirim b JOIN arac a ON a.ID = b.ARACID WHERE (@p0 = 0 OR b.ARACID = @p0) " +
                        "AND (@p1 = '' OR b.TIP = @p1) ORDER BY b.TARIHSAAT DESC, b.ID DESC LIMIT @p2", vehicle, type, limit)
                 .Select(r => Shown(r[0]) + " | " + r[1] + " | " + r[2]).ToList();
 
         static string Db(DateTime time) => time.ToString("yyyy-MM-dd HH:mm:ss");
 
-        static string Shown(string time) =>
-            DateTime.ParseExact(time, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture).ToString("dd.MM.yyyy HH:mm:ss");
-
-        // the server's own data
-        static List<string[]> Query(AppRun run, string sql, params object[] args)
-        {
-            using (var connection = new SqliteConnection("Data Source=" + run.Server.DatabasePath + ";Pooling=False"))
-            {
-                connection.Open();
-                var command = connection.CreateCommand();
-                command.CommandText = sql;
-                for (int i = 0; i < args.Length; i++) command.Parameters.AddWithValue("@p" + i, args[i]);
-                var rows = new List<string[]>();
-                using (var reader = command.ExecuteReader())
-                    while (reader.Read()) rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture)).ToArray());
-                return rows;
-            }
-        }
+        static string Shown(object time) =>
+            DateTime.ParseExact((string)time, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture).ToString("dd.MM.yyyy HH:mm:ss");
 
         static string Stored(AppRun run, int vehicle) =>
-            Query(run, "SELECT AYAR FROM bildirimayar WHERE ARACID = @p0 AND KULLANICIID = 1", vehicle).Single()[0];
+            (string)run.ServerQuery("SELECT AYAR FROM bildirimayar WHERE ARACID = @p0 AND KULLANICIID = 1", vehicle).Single()[0];
 
         // the width in the PNG header of every pin's icon
         static int PinWidth(Map map) => map.Pins.Select(p =>
