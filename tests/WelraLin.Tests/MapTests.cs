@@ -81,6 +81,9 @@ namespace WelraLin.Tests
                 Thread.Sleep(TimeSpan.FromSeconds(Math.Max(0, 11 - loaded.Elapsed.TotalSeconds))); // past the first tick: absence cannot be waited for
                 Assert.Empty(run.UI(() => leddb.DBQUERY("SELECT * FROM refreshlog")).Rows);
                 Assert.Equal(parked, run.UI(() => pin2.Position));
+                var menu = run.UI(() => pg_main_menu.ME);
+                run.UI(() => menu.FindByName<Picker>("cmb_grup").SelectedIndex = 1); // the moving group is in force when the refresh comes
+                Assert.Equal(vehicles.Count + " Araç / 1 Görünen", run.Text(menu, "lbl_rowcount"));
 
                 run.UI(() => run.App.SendResume());
                 run.Until(() => pin2.Position == new Position(41.0, 28.95), "araç 2 yeni konumunda", 15);
@@ -89,7 +92,12 @@ namespace WelraLin.Tests
                 Assert.Equal(1, log.Rows[log.Rows.Count - 1]["ROWCOUNT"]);
                 Assert.StartsWith("G_M", run.UI(() => IconOf(main, pin2.Icon.Stream)));
                 Assert.Equal("Toplam Araç:" + vehicles.Count + " | Hareketli Araç:" + Moving(run), run.Text(main, "lbl_altbilgi"));
-                Assert.Contains("34 FLT 102 | Dağıtım Aracı 2 | Dağıtım | Fiat/Doblo | Hareket Halinde (33 km/s)", run.Rows(run.UI(() => pg_main_menu.ME)));
+                Assert.Contains("34 FLT 102 | Dağıtım Aracı 2 | Dağıtım | Fiat/Doblo | Hareket Halinde (33 km/s)", run.Rows(menu));
+                // the list follows: the row's icon, and the moving group with its count
+                var row2 = run.Items(menu).Cast<pg_main_menu.tLISTITEM>().Single(r => r.ID == 2);
+                Assert.Equal(run.UI(() => IconOf(main, pin2.Icon.Stream)) + "_48", row2.IMAGE);
+                Assert.Equal(new[] { "34 FLT 101", "34 FLT 102" }, run.Items(menu).Cast<pg_main_menu.tLISTITEM>().Select(r => r.KOD).OrderBy(k => k));
+                Assert.Equal(vehicles.Count + " Araç / 2 Görünen", run.Text(menu, "lbl_rowcount"));
             }
         }
 

@@ -539,6 +539,7 @@ namespace WelraLin
                             DT.Rows[oldrow]["BOYLAM"] = CalveVik.led.TOINT(_DT, newrow, "BOYLAM");
                             DT.Rows[oldrow]["YUKSEKLIK"] = CalveVik.led.TOINT(_DT, newrow, "YUKSEKLIK");
                             DT.Rows[oldrow]["ARACDURUM"] = CalveVik.led.TOSTR(_DT, newrow, "ARACDURUM");
+                            DT.Rows[oldrow]["ARACDURUMKOD"] = CalveVik.led.TOSTR(_DT, newrow, "ARACDURUMKOD");
                             DT.Rows[oldrow]["HIZ"] = CalveVik.led.TOINT(_DT, newrow, "HIZ");
                             DT.Rows[oldrow]["KONTAK"] = CalveVik.led.TOBOOL(_DT, newrow, "KONTAK");
                             DT.Rows[oldrow]["SICAKLIK"] = CalveVik.led.TOINT(_DT, newrow, "SICAKLIK", -99);

@@ -103,7 +103,13 @@ namespace WelraLin
         }
         public void refreshlist()
         {
+            for (int i = 0; i < pg_main.ME.DT.Rows.Count; i++)
+            {
+                ROWLISTX[i].DURUMKOD = CalveVik.led.TOSTR(pg_main.ME.DT, i, "ARACDURUMKOD");
+                ROWLISTX[i].IMAGE = CalveVik.led.TOSTR(pg_main.ME.DT, i, "SIMGE") + "_48";
+            }
 
+            searchfilter();
         }
 
         private void LstView_ItemTapped(object sender, ItemTappedEventArgs e)
