@@ -94,7 +94,7 @@ namespace CalveVik
 
         private static Int32 innerLOCATIONTOINT(double LOCATION)
         {
-            return Convert.ToInt32((Math.Round(LOCATION, 6) * 1000000).ToString());
+            return Convert.ToInt32(Math.Round(LOCATION, 6) * 1000000);
         }
 
         public static async System.Threading.Tasks.Task<bool> ISPERMITTED()

@@ -98,13 +98,16 @@ namespace WelraLin.Tests
                 run.UI(() => Descendant<Button>(box, b => b.Text == "Tamam").SendClicked());
                 Assert.False(run.UI(() => box.IsVisible));
 
-                var gps = Done(ledgps.GPS_GETLOCATIONASYNC());
-                Assert.False(gps.ERROR);
-                Assert.Equal(41008200, gps.LATITUDEINT);
-                Assert.Equal(28978400, gps.LONGITUDEINT);
                 var device = Xamarin.Essentials.Geolocation.DeviceLocation;
                 try
                 {
+                    // Ankara Kızılay: 32.8541 × 1e6 is not a whole number in binary
+                    Xamarin.Essentials.Geolocation.DeviceLocation = new Xamarin.Essentials.Location(39.9208, 32.8541);
+                    var gps = Done(ledgps.GPS_GETLOCATIONASYNC());
+                    Assert.False(gps.ERROR);
+                    Assert.Equal(39920800, gps.LATITUDEINT);
+                    Assert.Equal(32854100, gps.LONGITUDEINT);
+
                     Xamarin.Essentials.Geolocation.DeviceLocation = null;
                     gps = Done(ledgps.GPS_GETLOCATIONASYNC());
                     Assert.True(gps.ERROR);
