@@ -200,6 +200,7 @@ public class RouteTests
         TapRow(run, days, D(5));
         Assert.Same(route, run.Top);
         Assert.Equal(34, CheckRoute(run, route, Track(run, 5, 5)));
+        Assert.Equal("Hareket Geçmişi\nDağıtım Aracı 1 (" + D(5) + "-" + D(5) + ")", run.Text(route, "lbl_title"));
 
         // a day without movement
         PickRangeChange(run, route);
@@ -294,5 +295,6 @@ public class RouteTests
         PickRangeChange(run, route);
         Range(run, 1, 1);
         run.Until(() => run.Text(route, "lbl_konumbilgi").EndsWith("Toplam Mesafe : 34 km"), "yeni aralığın rotası");
+        Assert.Equal("Hareket Geçmişi\nDağıtım Aracı 1 (" + D(1) + "-" + D(1) + ")", run.Text(route, "lbl_title"));
     }
 }

@@ -13,6 +13,7 @@ namespace WelraLin
         protected int ARACID;
         protected DateTime TARIH1 = DateTime.Today;
         protected DateTime TARIH2 = DateTime.Today;
+        private string ARACISIM;
         private DataTable DT;
         private Pin PIN;
         private int DTINDEX;
@@ -23,6 +24,7 @@ namespace WelraLin
             ARACID = parARACID;
             TARIH1 = parTARIH1;
             TARIH2 = parTARIH2;
+            ARACISIM = parARACISIM;
             InitializeComponent();
 
             map.UiSettings.ZoomControlsEnabled = false;
@@ -31,8 +33,6 @@ namespace WelraLin
             map.UiSettings.MyLocationButtonEnabled = false;
             map.MyLocationEnabled = false;
             map.IsTrafficEnabled = false;
-
-            lbl_title.Text = "Hareket Geçmişi\n" + parARACISIM + " ("+ TARIH1.ToString("dd.MM.yyyy") + "-" + TARIH2.ToString("dd.MM.yyyy") + ")";
 
             map.SelectedPinChanged += Map_SelectedPinChanged;
 
@@ -43,6 +43,7 @@ namespace WelraLin
 
         protected async System.Threading.Tasks.Task<bool> load()
         {
+            lbl_title.Text = "Hareket Geçmişi\n" + ARACISIM + " ("+ TARIH1.ToString("dd.MM.yyyy") + "-" + TARIH2.ToString("dd.MM.yyyy") + ")";
 
             CalveVik.leddlg.WAIT_SHOW(this, "Konum Geçmişi Alınıyor");
 
