@@ -210,17 +210,17 @@ namespace CalveVik
 
             if (VALUE.GetType() == typeof(string))
             {
-                ledws.SVC_XML = ledws.SVC_XML + "<" + PARAMETERNAME + ">" + VALUE.ToString() + "</" + PARAMETERNAME + ">";
+                ledws.SVC_XML = ledws.SVC_XML + "<" + PARAMETERNAME + ">" + System.Security.SecurityElement.Escape(VALUE.ToString()) + "</" + PARAMETERNAME + ">";
                 return;
             }
 
-            if (VALUE.GetType() == typeof(Int32) || VALUE.GetType() == typeof(int) || VALUE.GetType() == typeof(Int64))
+            if (VALUE.GetType() == typeof(Int32) || VALUE.GetType() == typeof(int) || VALUE.GetType() == typeof(Int64) || VALUE.GetType() == typeof(Int16) || VALUE.GetType() == typeof(byte))
             {
                 ledws.SVC_XML = ledws.SVC_XML + "<" + PARAMETERNAME + ">" + VALUE.ToString() + "</" + PARAMETERNAME + ">";
                 return;
             }
 
-            if (VALUE.GetType() == typeof(double) || VALUE.GetType() == typeof(Double))
+            if (VALUE.GetType() == typeof(double) || VALUE.GetType() == typeof(Double) || VALUE.GetType() == typeof(float) || VALUE.GetType() == typeof(decimal))
             {
                 ledws.SVC_XML = ledws.SVC_XML + "<" + PARAMETERNAME + ">" + VALUE.ToString().Replace(",", ".") + "</" + PARAMETERNAME + ">";
                 return;

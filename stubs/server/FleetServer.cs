@@ -223,10 +223,11 @@ namespace WelraLin.Server
 
             public Pars(string xml)
             {
-                // ledws.ADDPARAMETER writes values unescaped: read the <NAME>value</NAME> pairs inside <PAR> as text.
-                var par = Regex.Match(xml ?? "", @"^\s*<PAR>(.*)</PAR>\s*$", RegexOptions.Singleline);
-                foreach (Match m in Regex.Matches(par.Success ? par.Groups[1].Value : xml ?? "", @"<([A-Za-z_][\w.]*)>(.*?)</\1>", RegexOptions.Singleline))
-                    values[m.Groups[1].Value] = m.Groups[2].Value;
+                // <PAR><NAME>value</NAME>…</PAR>, read as XML: markup in a value must come escaped
+                XElement par;
+                try { par = XElement.Parse(xml ?? ""); }
+                catch (XmlException) { throw new ParameterException("PARAMETERXML"); }
+                foreach (var e in par.Elements()) values[e.Name.LocalName] = e.Value;
             }
 
             public string Str(string name, string def = "") => values.TryGetValue(name, out var v) ? v : def;
@@ -260,11 +261,11 @@ namespace WelraLin.Server
             var user = token == "" ? null : Db.One(c, "SELECT k.* FROM kullanici k, lisans l WHERE k.TOKEN = @p0 AND l.LISANSNO = @p1", token, licence.Trim());
             if (user == null) return CallResult(true, "Oturum anahtarı geçersiz. Kullanıcı başka bir istemciden giriş yaptı.", true, "");
 
-            var p = new Pars(parameterXml);
             int userId = Db.I(user, "ID");
             DataTable table;
             try
             {
+                var p = new Pars(parameterXml);
                 switch (function)
                 {
                     case "GUNCELKONUM": table = GuncelKonum(c, p.Date("MAXTARIHSAAT", DateTime.MinValue)); break;

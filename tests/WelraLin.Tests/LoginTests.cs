@@ -108,7 +108,7 @@ namespace WelraLin.Tests
                 Save("yanlis", "yeni456", "yeni456", "Eski parola hatalı!");
                 Assert.Same(change, run.Top);
                 Assert.Equal("admin123", ServerValue(run, "SELECT PAROLA FROM kullanici WHERE ID = 1"));
-                Save("admin123", "yeni456", "yeni456", "Parolanız değiştirildi.");
+                Save("admin123", "yeni&<456>", "yeni&<456>", "Parolanız değiştirildi.");
                 Assert.Same(user, run.TopIs<pg_user>());
 
                 run.Click(user, "btn_cikis");
@@ -123,7 +123,7 @@ namespace WelraLin.Tests
 
                 run.Login("admin", "admin123");
                 run.Answer("Kullanıcı adı veya parola hatalı!", "Tamam");
-                run.Login("admin", "yeni456");
+                run.Login("admin", "yeni&<456>");
                 run.TopIs<pg_main_masterdetail>();
             }
         }

@@ -197,6 +197,10 @@ public class RouteTests
         run.Until(() => run.Items(days).Count >= 4, "günler");
         Assert.Equal(new[] { (1, 34), (2, 34), (3, 40), (5, 34) }.Select(d => D(d.Item1) + " | " + Day(d.Item1).ToString("ddd") + " | " + d.Item2 + " | KM"),
             run.Rows(days).Where(r => !r.StartsWith(D(0))));
+        // the same list with the vehicle's id passed as a short
+        var asShort = run.UI(() => { CalveVik.ledws.CLEARPARAMETER(); CalveVik.ledws.ADDPARAMETER("ARACID", (short)1); return CalveVik.ledws.CALLASYNC("KONUMGECMIS_GUNLISTE"); });
+        Assert.True(asShort.Wait(TimeSpan.FromSeconds(15)));
+        Assert.Equal(run.Items(days).Count, asShort.Result.Rows.Count);
         TapRow(run, days, D(5));
         Assert.Same(route, run.Top);
         Assert.Equal(34, CheckRoute(run, route, Track(run, 5, 5)));
