@@ -437,7 +437,7 @@ namespace CalveVik
         {
             tSAVEITEM ITEM = new tSAVEITEM();
             ITEM.FIELDNAME = FIELDNAME;
-            ITEM.VALUE = CODE;
+            ITEM.VALUE = null;
             ITEM.VALUESQL = CODE;
             int curr = -1;
             for (int i = 0; i < SAVEITEMLIST.Count; i++)
@@ -470,12 +470,13 @@ namespace CalveVik
                     if (FIELDLIST != "") FIELDLIST += ",";
                     FIELDLIST += SAVEITEMLIST[i].FIELDNAME + "\n";
                     if (VALUELIST != "") VALUELIST += ",";
-                    VALUELIST += "@" + SAVEITEMLIST[i].FIELDNAME + "\n";
+                    VALUELIST += (SAVEITEMLIST[i].VALUE == null ? SAVEITEMLIST[i].VALUESQL : "@" + SAVEITEMLIST[i].FIELDNAME) + "\n";
                 }
 
-                await DBEXECUTEASYNC("INSERT INTO " + TABLENAME + " (" + FIELDLIST + ") VALUES (" + VALUELIST + ");");
+                if (!await DBEXECUTEASYNC("INSERT INTO " + TABLENAME + " (" + FIELDLIST + ") VALUES (" + VALUELIST + ");"))
+                    return 0;
 
-                DataTable dtlastid = await DBQUERYASYNC("SELECT MAX(ID) as ID from " + TABLENAME + ";");
+                DataTable dtlastid = await DBQUERYASYNC("SELECT last_insert_rowid() as ID;");
                 if (dtlastid == null)
                     return 0;
 
@@ -496,7 +497,7 @@ namespace CalveVik
                 for (int i = 0; i < SAVEITEMLIST.Count; i++)
                 {
                     if (FIELDLIST != "") FIELDLIST += ",";
-                    FIELDLIST += SAVEITEMLIST[i].FIELDNAME + "=@" + SAVEITEMLIST[i].FIELDNAME + "\n";
+                    FIELDLIST += SAVEITEMLIST[i].FIELDNAME + "=" + (SAVEITEMLIST[i].VALUE == null ? SAVEITEMLIST[i].VALUESQL : "@" + SAVEITEMLIST[i].FIELDNAME) + "\n";
                 }
                 bool b = await DBEXECUTEASYNC("UPDATE " + TABLENAME + " SET\n" + FIELDLIST + "\nWHERE ID=" + ID.ToString() + ";");
 

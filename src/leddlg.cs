@@ -173,7 +173,7 @@ namespace CalveVik
                                         null
                                        );
 
-            return true;
+            return await tcs.Task;
 
         }
     }

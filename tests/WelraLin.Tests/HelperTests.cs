@@ -92,11 +92,13 @@ namespace WelraLin.Tests
             using (var run = new AppRun())
             {
                 var page = run.TopIs<pg_login>();
-                run.UI(() => leddlg.MESSAGE(page, "Kayıt tamamlandı"));
+                var message = run.UI(() => leddlg.MESSAGE(page, "Kayıt tamamlandı"));
                 Frame box = run.UI(() => ((RelativeLayout)page.Content).Children.OfType<Frame>().Last());
                 Assert.Contains("Kayıt tamamlandı", run.UI(() => AppRun.Texts(box)));
+                Assert.False(message.IsCompleted);
                 run.UI(() => Descendant<Button>(box, b => b.Text == "Tamam").SendClicked());
                 Assert.False(run.UI(() => box.IsVisible));
+                Assert.True(Done(message));
 
                 var device = Xamarin.Essentials.Geolocation.DeviceLocation;
                 try
@@ -146,14 +148,22 @@ namespace WelraLin.Tests
                 Assert.Equal(1, id);
                 leddb.SAVE_INIT();
                 leddb.SAVE_ADDVALUE("HIZ", 0.0);
+                leddb.SAVE_ADDSQL("KOD", "KOD || ' X'");
                 Assert.Equal(id, leddb.SAVE_EXECASYNC("arac", id).Result);
+
+                // an insert that fails gives no ID, not the last row's
+                leddb.SAVE_INIT();
+                leddb.SAVE_ADDVALUE("YOK", 1);
+                var failed = leddb.SAVE_EXECASYNC("arac", 0);
+                run.Answer("SQLite Hatası", "Tamam");
+                Assert.Equal(0, Done(failed));
 
                 DataTable dt = leddb.DBQUERY("SELECT * FROM arac");
                 Assert.Equal(new[] { typeof(int), typeof(string), typeof(double), typeof(bool), typeof(DateTime) }, dt.Columns.Cast<DataColumn>().Select(c => c.DataType));
-                Assert.Equal(new object[] { 1, "34 ABC 12", 0.0, true, when }, dt.Rows[0].ItemArray);
+                Assert.Equal(new object[] { 1, "34 ABC 12 X", 0.0, true, when }, dt.Rows[0].ItemArray);
 
                 Assert.True(leddb.DBQUERYSINGLE("SELECT KOD, KONTAK, TARIHSAAT FROM arac WHERE ID=1"));
-                Assert.Equal("34 ABC 12", leddb.GETRESULTSTR("KOD"));
+                Assert.Equal("34 ABC 12 X", leddb.GETRESULTSTR("KOD"));
                 Assert.True(leddb.GETRESULTBOOL("KONTAK"));
                 Assert.Equal(when, leddb.GETRESULTDATETIME("TARIHSAAT"));
                 Assert.False(leddb.DBQUERYSINGLE("SELECT * FROM arac WHERE ID=99"));
