@@ -68,7 +68,7 @@ namespace CalveVik
                         RES.ERRORMSG = "Konum Bilgisi Alınamadı";
                     }
                 }
-                else if (status != Plugin.Permissions.Abstractions.PermissionStatus.Unknown)
+                else
                 {
                     RES.ERROR = true;
                     RES.LATITUDE = 0;
@@ -153,7 +153,7 @@ namespace CalveVik
                 }
                 catch (Exception ex)
                 {
-
+                    return false;
                 }
             }
 

@@ -126,7 +126,7 @@ namespace WelraLin
             CalveVik.ledws.CLEARPARAMETER();
             CalveVik.ledws.ADDPARAMETER("ONESIGNALUSER", playerID);
             DataTable DTR = await CalveVik.ledws.CALLASYNC("ONESIGNALUSERKAYDET");
-            DTR.Dispose();
+            if (DTR != null) DTR.Dispose();
         }
         async void readmapsettings()
         {
