@@ -271,19 +271,19 @@ namespace CalveVik
 
         public static bool DBQUERYSINGLE(string SQLCODE)
         {
-            DataTable dr = DBQUERY(SQLCODE);
+            DataTable dt = DBQUERY(SQLCODE);
 
-            if (dr == null)
+            if (dt == null)
                 return false;
 
-            if (dr.Rows.Count == 0)
+            if (dt.Rows.Count == 0)
             {
-                dr.Dispose();
+                dt.Dispose();
                 return false;
             }
 
-            QUERYSINGLE_RESULT = dr.Rows[0];
-            dr.Dispose();
+            QUERYSINGLE_RESULT = dt.Rows[0];
+            dt.Dispose();
             return true;
         }
 
@@ -606,15 +606,15 @@ namespace CalveVik
         }
         public static bool SCHEMA_TABLEEXISTS(string TABLENAME)
         {
-            DataTable dr = DBQUERY("SELECT name FROM sqlite_master WHERE type = 'table' AND name = '" + (TABLENAME ?? "").Replace("'", "''") + "';");
-            if (dr.Rows.Count == 0)
+            DataTable dt = DBQUERY("SELECT name FROM sqlite_master WHERE type = 'table' AND name = '" + (TABLENAME ?? "").Replace("'", "''") + "';");
+            if (dt.Rows.Count == 0)
             {
-                dr.Dispose();
+                dt.Dispose();
                 return false;
             }
             else
             {
-                dr.Dispose();
+                dt.Dispose();
                 return true;
             }
         }

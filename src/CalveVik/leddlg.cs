@@ -106,7 +106,7 @@ namespace CalveVik
                 TextColor = Color.Black
             };
 
-            Button lbclose = new Button
+            Button btnclose = new Button
             {
                 BackgroundColor = Color.Transparent,
                 VerticalOptions = LayoutOptions.End,
@@ -114,7 +114,7 @@ namespace CalveVik
                 TextColor = Color.Red
             };
 
-            lbclose.Clicked += async (s, e) =>
+            btnclose.Clicked += async (s, e) =>
             {
 
                 MESSAGE_TRANSLAYOUT.IsVisible = false;
@@ -131,7 +131,7 @@ namespace CalveVik
                 Orientation = StackOrientation.Vertical,
                 BackgroundColor = Color.White,
                 IsVisible = true,
-                Children = { lb, lbclose }
+                Children = { lb, btnclose }
 
             };
 

@@ -326,11 +326,11 @@ namespace CalveVik
                     return RES;
                 }
 
-                System.IO.StringReader Res = new System.IO.StringReader(xmlvalstrns(xml, "ns:CALLXMLResponse/ns:CALLXMLResult/ns:DATAXML"));
-                System.Data.DataSet DT = new System.Data.DataSet();
-                DT.ReadXml(Res, System.Data.XmlReadMode.ReadSchema);
+                System.IO.StringReader rd = new System.IO.StringReader(xmlvalstrns(xml, "ns:CALLXMLResponse/ns:CALLXMLResult/ns:DATAXML"));
+                System.Data.DataSet DS = new System.Data.DataSet();
+                DS.ReadXml(rd, System.Data.XmlReadMode.ReadSchema);
 
-                RES.DATA = DT;
+                RES.DATA = DS;
             }
             catch (Exception ex)
             {

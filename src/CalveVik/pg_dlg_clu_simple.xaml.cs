@@ -162,9 +162,9 @@ namespace CalveVik
                     lstView.ItemsSource = rowlistgr.Where
                     (x => x.Any 
                     (p => p["KOD"].ToString().TOSEARCHSTR().Contains(src) || p["ISIM"].ToString().TOSEARCHSTR().Contains(src)));
-                    int dbgcnt = rowlistgr.Count(x => x.Any(p => p["KOD"].ToString().TOSEARCHSTR().Contains(src) || p["ISIM"].ToString().TOSEARCHSTR().Contains(src))); //grup sayısı
+                    int subcount = rowlistgr.Count(x => x.Any(p => p["KOD"].ToString().TOSEARCHSTR().Contains(src) || p["ISIM"].ToString().TOSEARCHSTR().Contains(src))); //grup sayısı
                     int i = rowlistgr.Count(x => x.Any()); //grup sayısı
-                    lbl_rowcount.Text = i.ToString() + " Satır / " + dbgcnt.ToString()+ " Görünen";
+                    lbl_rowcount.Text = i.ToString() + " Satır / " + subcount.ToString()+ " Görünen";
                 }
             }
             else
@@ -176,8 +176,8 @@ namespace CalveVik
                 else
                 {
                     lstView.ItemsSource = rowlist.Where(i => i["KOD"].ToString().TOSEARCHSTR().Contains(src) || i["ISIM"].ToString().TOSEARCHSTR().Contains(src));
-                    int dbgcnt = rowlist.Count(i => i["KOD"].ToString().TOSEARCHSTR().Contains(src) || i["ISIM"].ToString().TOSEARCHSTR().Contains(src));
-                    lbl_rowcount.Text = rowlist.Count.ToString() + " Satır / "+ dbgcnt.ToString()+ " Görünen";
+                    int subcount = rowlist.Count(i => i["KOD"].ToString().TOSEARCHSTR().Contains(src) || i["ISIM"].ToString().TOSEARCHSTR().Contains(src));
+                    lbl_rowcount.Text = rowlist.Count.ToString() + " Satır / "+ subcount.ToString()+ " Görünen";
                 }
 
             lstView.EndRefresh();

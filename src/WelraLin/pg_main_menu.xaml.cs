@@ -14,7 +14,7 @@ namespace WelraLin
         public bool loaded = false;
         public static pg_main_menu ME;
 
-        public ObservableCollection<tLISTITEM> ROWLISTX { get; set; }
+        public ObservableCollection<tLISTITEM> ROWLIST { get; set; }
 
         public class tLISTITEM : INotifyPropertyChanged
         {
@@ -77,7 +77,7 @@ namespace WelraLin
             }
             this.cmb_grup.SelectedIndex = 0;
 
-            ROWLISTX = new ObservableCollection<tLISTITEM>();
+            ROWLIST = new ObservableCollection<tLISTITEM>();
             for (int i = 0; i < pg_main.ME.DT.Rows.Count; i++)
             {
                 tLISTITEM li = new tLISTITEM();
@@ -90,12 +90,12 @@ namespace WelraLin
                 li.MENUACIKLAMA = CalveVik.led.TOSTR(pg_main.ME.DT, i, "MENUACIKLAMA");
                 li.IMAGE = CalveVik.led.TOSTR(pg_main.ME.DT, i, "SIMGE") + "_48";
 
-                ROWLISTX.Add(li);
+                ROWLIST.Add(li);
             }
 
-            this.lbl_rowcount.Text = ROWLISTX.Count.ToString() + " Araç";
+            this.lbl_rowcount.Text = ROWLIST.Count.ToString() + " Araç";
 
-            this.lstView.ItemsSource = ROWLISTX;
+            this.lstView.ItemsSource = ROWLIST;
 
             loaded = true;
 
@@ -105,8 +105,8 @@ namespace WelraLin
         {
             for (int i = 0; i < pg_main.ME.DT.Rows.Count; i++)
             {
-                ROWLISTX[i].DURUMKOD = CalveVik.led.TOSTR(pg_main.ME.DT, i, "ARACDURUMKOD");
-                ROWLISTX[i].IMAGE = CalveVik.led.TOSTR(pg_main.ME.DT, i, "SIMGE") + "_48";
+                ROWLIST[i].DURUMKOD = CalveVik.led.TOSTR(pg_main.ME.DT, i, "ARACDURUMKOD");
+                ROWLIST[i].IMAGE = CalveVik.led.TOSTR(pg_main.ME.DT, i, "SIMGE") + "_48";
             }
 
             searchfilter();
@@ -159,9 +159,9 @@ namespace WelraLin
             lstView.BeginRefresh();
             if (string.IsNullOrWhiteSpace(src) && grup == "_ALL")
             {
-                lstView.ItemsSource = ROWLISTX.OrderBy(o => o.ISIM);
+                lstView.ItemsSource = ROWLIST.OrderBy(o => o.ISIM);
 
-                this.lbl_rowcount.Text = ROWLISTX.Count.ToString() + " Araç";
+                this.lbl_rowcount.Text = ROWLIST.Count.ToString() + " Araç";
                 this.lbl_rowcount.TextColor = Color.Silver;
             }
 
@@ -171,21 +171,21 @@ namespace WelraLin
 
                 if (grup == "_ALL")
                 {
-                    lstView.ItemsSource = ROWLISTX.Where(i => src == "" || CalveVik.led.TOSEARCHSTR(i.KOD).Contains(src) || CalveVik.led.TOSEARCHSTR(i.ISIM).Contains(src)).OrderBy(o => o.ISIM);
-                    fcount = ROWLISTX.Count(i => src == "" || CalveVik.led.TOSEARCHSTR(i.KOD).Contains(src) || CalveVik.led.TOSEARCHSTR(i.ISIM).Contains(src));
+                    lstView.ItemsSource = ROWLIST.Where(i => src == "" || CalveVik.led.TOSEARCHSTR(i.KOD).Contains(src) || CalveVik.led.TOSEARCHSTR(i.ISIM).Contains(src)).OrderBy(o => o.ISIM);
+                    fcount = ROWLIST.Count(i => src == "" || CalveVik.led.TOSEARCHSTR(i.KOD).Contains(src) || CalveVik.led.TOSEARCHSTR(i.ISIM).Contains(src));
                 }
                 else if (grup == "_MOVING")
                 {
-                    lstView.ItemsSource = ROWLISTX.Where(i => i.DURUMKOD == "M" && (src == "" || CalveVik.led.TOSEARCHSTR(i.KOD).Contains(src) || CalveVik.led.TOSEARCHSTR(i.ISIM).Contains(src))).OrderBy(o => o.ISIM);
-                    fcount = ROWLISTX.Count(i => i.DURUMKOD == "M" && (src == "" || CalveVik.led.TOSEARCHSTR(i.KOD).Contains(src) || CalveVik.led.TOSEARCHSTR(i.ISIM).Contains(src)));
+                    lstView.ItemsSource = ROWLIST.Where(i => i.DURUMKOD == "M" && (src == "" || CalveVik.led.TOSEARCHSTR(i.KOD).Contains(src) || CalveVik.led.TOSEARCHSTR(i.ISIM).Contains(src))).OrderBy(o => o.ISIM);
+                    fcount = ROWLIST.Count(i => i.DURUMKOD == "M" && (src == "" || CalveVik.led.TOSEARCHSTR(i.KOD).Contains(src) || CalveVik.led.TOSEARCHSTR(i.ISIM).Contains(src)));
                 }
                 else
                 {
-                    lstView.ItemsSource = ROWLISTX.Where(i => i.GRUP == grup && (src == "" || CalveVik.led.TOSEARCHSTR(i.KOD).Contains(src) || CalveVik.led.TOSEARCHSTR(i.ISIM).Contains(src))).OrderBy(o => o.ISIM);
-                    fcount = ROWLISTX.Count(i => i.GRUP == grup && (src == "" || CalveVik.led.TOSEARCHSTR(i.KOD).Contains(src) || CalveVik.led.TOSEARCHSTR(i.ISIM).Contains(src)));
+                    lstView.ItemsSource = ROWLIST.Where(i => i.GRUP == grup && (src == "" || CalveVik.led.TOSEARCHSTR(i.KOD).Contains(src) || CalveVik.led.TOSEARCHSTR(i.ISIM).Contains(src))).OrderBy(o => o.ISIM);
+                    fcount = ROWLIST.Count(i => i.GRUP == grup && (src == "" || CalveVik.led.TOSEARCHSTR(i.KOD).Contains(src) || CalveVik.led.TOSEARCHSTR(i.ISIM).Contains(src)));
                 }
 
-                this.lbl_rowcount.Text = ROWLISTX.Count.ToString() + " Araç / " + fcount.ToString() + " Görünen";
+                this.lbl_rowcount.Text = ROWLIST.Count.ToString() + " Araç / " + fcount.ToString() + " Görünen";
                 this.lbl_rowcount.TextColor = Color.Black;
             }
             lstView.EndRefresh();

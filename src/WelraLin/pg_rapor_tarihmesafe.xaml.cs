@@ -71,9 +71,9 @@ namespace WelraLin
 
         private void LstView_ItemTapped(object sender, ItemTappedEventArgs e)
         {
-            int IDTRN = CalveVik.led.TOINT((e.Item as DataRow)["ID"], 0);
+            int ARACID = CalveVik.led.TOINT((e.Item as DataRow)["ID"], 0);
             string ISIM = CalveVik.led.TOSTR((e.Item as DataRow)["ISIM"], "");
-            pg_rapor_tarihmesafe_detay FRM = new pg_rapor_tarihmesafe_detay(IDTRN, ISIM, TARIH1, TARIH2);
+            pg_rapor_tarihmesafe_detay FRM = new pg_rapor_tarihmesafe_detay(ARACID, ISIM, TARIH1, TARIH2);
             Navigation.PushModalAsync(FRM);
         }
 

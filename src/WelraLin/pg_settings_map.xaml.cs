@@ -25,30 +25,30 @@ namespace WelraLin {
             cmb_haritatip.Items.Add("Uydu Görünümü");
             cmb_haritatip.Items.Add("Arazi Görünümü");
             cmb_haritatip.Items.Add("Hibrit Görünüm");
-            string stm = data.CONST_GETVALUE("SETTINGS_MAPTYPE", "STREET");
-            if (stm == "STREET") {
+            string maptype = data.CONST_GETVALUE("SETTINGS_MAPTYPE", "STREET");
+            if (maptype == "STREET") {
                 cmb_haritatip.SelectedIndex = 0;
             }
 
-            if (stm == "SATELLITE") {
+            if (maptype == "SATELLITE") {
                 cmb_haritatip.SelectedIndex = 1;
             }
 
-            if (stm == "TERRAIN") {
+            if (maptype == "TERRAIN") {
                 cmb_haritatip.SelectedIndex = 2;
             }
 
-            if (stm == "HYBRID") {
+            if (maptype == "HYBRID") {
                 cmb_haritatip.SelectedIndex = 3;
             }
 
 
             //  TRAFIK GOSTERIMI
-            bool smt = data.CONST_GETVALUEBOOL("SETTINGS_SHOWTRAFFIC", true);
-            chk_trafik.IsToggled = smt;
+            bool showtraffic = data.CONST_GETVALUEBOOL("SETTINGS_SHOWTRAFFIC", true);
+            chk_trafik.IsToggled = showtraffic;
 
-            string sis = data.CONST_GETVALUE("SETTINGS_IMAGESIZES", "");
-            if (sis == "48") {
+            string imagesizes = data.CONST_GETVALUE("SETTINGS_IMAGESIZES", "");
+            if (imagesizes == "48") {
                 chk_buyuksimgeler.IsToggled = true;
             }
             this.loading = false;

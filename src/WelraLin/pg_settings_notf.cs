@@ -195,7 +195,7 @@ namespace WelraLin
             CalveVik.ledws.ADDPARAMETER("KULLANICIID", CalveVik.ledws.LOGINRESULT.USERID);
 
             System.Data.DataTable DT = await CalveVik.ledws.CALLASYNC("BILDIRIMAYAROKU");
-            string KONTEXT = "";
+            string KAYITTEXT = "";
 
 
             if (DT == null)
@@ -207,15 +207,15 @@ namespace WelraLin
             if (DT.Rows.Count == 0)
             {
                 DT.Dispose();
-                KONTEXT = "";
+                KAYITTEXT = "";
             }
             else
             {
-                KONTEXT = CalveVik.led.TOSTR(DT, 0, "AYAR");
+                KAYITTEXT = CalveVik.led.TOSTR(DT, 0, "AYAR");
                 DT.Dispose();
             }
 
-            kayittextoku(KONTEXT);
+            kayittextoku(KAYITTEXT);
 
             CalveVik.leddlg.WAIT_CLOSE();
             DEGISTI = false;
@@ -225,12 +225,12 @@ namespace WelraLin
         private async System.Threading.Tasks.Task<bool> sunucuyayaz()
         {
             CalveVik.leddlg.WAIT_SHOW(this, "Ayarlar Kaydediliyor");
-            string KONTEXT = kayittextolustur();
+            string KAYITTEXT = kayittextolustur();
 
             CalveVik.ledws.CLEARPARAMETER();
             CalveVik.ledws.ADDPARAMETER("ARACID", ARACID);
             CalveVik.ledws.ADDPARAMETER("KULLANICIID", CalveVik.ledws.LOGINRESULT.USERID);
-            CalveVik.ledws.ADDPARAMETER("AYAR", KONTEXT);
+            CalveVik.ledws.ADDPARAMETER("AYAR", KAYITTEXT);
 
             System.Data.DataTable DT = await CalveVik.ledws.CALLASYNC("BILDIRIMAYARYAZ");
 

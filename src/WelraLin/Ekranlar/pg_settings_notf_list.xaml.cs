@@ -37,11 +37,11 @@ namespace WelraLin
 
             for (int i = 0; i < DTTEMP.Rows.Count; i++)
             {
-                string jsonstr = CalveVik.led.TOSTR(DTTEMP, i, "BILGI");
-                if (jsonstr == "")
+                string bilgistr = CalveVik.led.TOSTR(DTTEMP, i, "BILGI");
+                if (bilgistr == "")
                     continue;
 
-                DTTEMP.Rows[i]["BILGI"] = bilgidonusum(jsonstr);
+                DTTEMP.Rows[i]["BILGI"] = bilgidonusum(bilgistr);
             }
 
             DT = DTTEMP;
@@ -230,9 +230,9 @@ namespace WelraLin
         private async void LstView_ItemTapped(object sender, ItemTappedEventArgs e)
         {
             int selectedvehid = CalveVik.led.TOINT((e.Item as DataRow)["ID"], 0);
-            string selectedvehnamebk = CalveVik.led.TOSTR((e.Item as DataRow)["ISIM"], "");
+            string selectedvehname = CalveVik.led.TOSTR((e.Item as DataRow)["ISIM"], "");
 
-            var nPage = new pg_settings_notf(selectedvehid, selectedvehnamebk, new pg_settings_notf.tREFRESHROW(satiriyenile));
+            var nPage = new pg_settings_notf(selectedvehid, selectedvehname, new pg_settings_notf.tREFRESHROW(satiriyenile));
 
             await Navigation.PushModalAsync(nPage);
         }

@@ -21,7 +21,7 @@ namespace WelraLin
         DateTime MAXDATETIME;
         public static pg_main ME;
         public INavigation NAVIGATION;
-        double geocode_lastlatitute = 0;
+        double geocode_lastlatitude = 0;
         double geocode_lastlongitude = 0;
 
         bool REFRESHBUSY = false;
@@ -306,13 +306,13 @@ namespace WelraLin
 
             if (CalveVik.led.TOSTR(DT, index, "MENUACIKLAMA") != durum)
             {
-                if (pg_main_menu.ME.ROWLISTX == null)
+                if (pg_main_menu.ME.ROWLIST == null)
                 {
                     DT.Rows[index]["MENUACIKLAMA"] = durum;
                 }
                 else
                 {
-                    pg_main_menu.ME.ROWLISTX[index].MENUACIKLAMA = durum;
+                    pg_main_menu.ME.ROWLIST[index].MENUACIKLAMA = durum;
                 }
             }
 
@@ -364,15 +364,15 @@ namespace WelraLin
             lbl_detay_aracisim.Text = CalveVik.led.TOSTR(this.DT, tag, "ISIM");
             lbl_detay_aracmarkamodel.Text = CalveVik.led.TOSTR(this.DT, tag, "MARKA") + " / " + CalveVik.led.TOSTR(this.DT, tag, "MODEL");
 
-            string losng = "";
+            string longitudestr = "";
             double longitude = CalveVik.led.TODOUBLE(this.DT, tag, "BOYLAM") / 1000000.0;
-            if (longitude > 0) { losng = longitude.ToString() + "K"; }
-            else { losng = longitude.ToString() + "G"; }
+            if (longitude > 0) { longitudestr = longitude.ToString() + "K"; }
+            else { longitudestr = longitude.ToString() + "G"; }
 
-            string latitute = "";
+            string latitudestr = "";
             double latitude = CalveVik.led.TODOUBLE(this.DT, tag, "ENLEM") / 1000000.0;
-            if (latitude > 0) { latitute = latitude.ToString() + "D"; }
-            else { latitute = latitude.ToString() + "B"; }
+            if (latitude > 0) { latitudestr = latitude.ToString() + "D"; }
+            else { latitudestr = latitude.ToString() + "B"; }
 
 
             string height = "-";
@@ -381,7 +381,7 @@ namespace WelraLin
 
 
 
-            lbl_detay_konum.Text = "Enlem: " + losng + " | Boylam:" + latitute + " | Yükseklik:" + height;
+            lbl_detay_konum.Text = "Enlem: " + longitudestr + " | Boylam:" + latitudestr + " | Yükseklik:" + height;
 
             lbl_detay_durum.Text = CalveVik.led.TOSTR(this.DT, tag, "ARACDURUM").Replace("Konum Alınamıyor, ", "");
 
@@ -443,8 +443,8 @@ namespace WelraLin
         private void getAddressOfPin(double lat, double lng)
         {
 
-            if (lat == geocode_lastlatitute && lng == geocode_lastlongitude) return;
-            geocode_lastlatitute = lat;
+            if (lat == geocode_lastlatitude && lng == geocode_lastlongitude) return;
+            geocode_lastlatitude = lat;
             geocode_lastlongitude = lng;
 
 
