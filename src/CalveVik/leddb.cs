@@ -401,15 +401,15 @@ namespace CalveVik
             {
                 esql = "NULL";
             }
-            else if ((VALUE.GetType() == typeof(string)) || (VALUE.GetType() == typeof(string)))
+            else if (VALUE.GetType() == typeof(string))
                 esql = "'" + VALUE.ToString() + "'";
-            else if ((VALUE.GetType() == typeof(Int32)) || (VALUE.GetType() == typeof(Int16)) || (VALUE.GetType() == typeof(int)) || (VALUE.GetType() == typeof(Int64)))
+            else if ((VALUE.GetType() == typeof(Int32)) || (VALUE.GetType() == typeof(Int16)) || (VALUE.GetType() == typeof(Int64)))
                 esql = Convert.ToInt32(VALUE).ToString();
-            else if ((VALUE.GetType() == typeof(double)) || (VALUE.GetType() == typeof(Double)))
+            else if (VALUE.GetType() == typeof(double))
                 esql = Convert.ToDouble(VALUE).ToString().Replace(",", ".");
-            else if ((VALUE.GetType() == typeof(Boolean)) || (VALUE.GetType() == typeof(bool)))
+            else if (VALUE.GetType() == typeof(bool))
                 esql = Convert.ToBoolean(VALUE) == true ? "1" : "0";
-            else if ((VALUE.GetType() == typeof(DateTime)) || (VALUE.GetType() == typeof(DateTime)))
+            else if (VALUE.GetType() == typeof(DateTime))
                 esql = "'" + Convert.ToDateTime(VALUE).ToString("MM.dd.yyyy HH:mm:ss") + "'";
             else
                 esql = "NULL";
@@ -457,10 +457,6 @@ namespace CalveVik
 
         public static async Task<int> SAVE_EXECASYNC(string TABLENAME, int ID)
         {
-            object[] params_array = new object[SAVEITEMLIST.Count];
-            for (int i = 0; i < SAVEITEMLIST.Count; i++)
-                params_array[i] = SAVEITEMLIST[i];
-
             if (ID == 0)
             {
                 string FIELDLIST = "";

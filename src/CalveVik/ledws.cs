@@ -214,13 +214,13 @@ namespace CalveVik
                 return;
             }
 
-            if (VALUE.GetType() == typeof(Int32) || VALUE.GetType() == typeof(int) || VALUE.GetType() == typeof(Int64) || VALUE.GetType() == typeof(Int16) || VALUE.GetType() == typeof(byte))
+            if (VALUE.GetType() == typeof(Int32) || VALUE.GetType() == typeof(Int64) || VALUE.GetType() == typeof(Int16) || VALUE.GetType() == typeof(byte))
             {
                 ledws.SVC_XML = ledws.SVC_XML + "<" + PARAMETERNAME + ">" + VALUE.ToString() + "</" + PARAMETERNAME + ">";
                 return;
             }
 
-            if (VALUE.GetType() == typeof(double) || VALUE.GetType() == typeof(Double) || VALUE.GetType() == typeof(float) || VALUE.GetType() == typeof(decimal))
+            if (VALUE.GetType() == typeof(double) || VALUE.GetType() == typeof(float) || VALUE.GetType() == typeof(decimal))
             {
                 ledws.SVC_XML = ledws.SVC_XML + "<" + PARAMETERNAME + ">" + VALUE.ToString().Replace(",", ".") + "</" + PARAMETERNAME + ">";
                 return;

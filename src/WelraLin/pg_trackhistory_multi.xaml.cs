@@ -227,8 +227,6 @@ namespace WelraLin
             string BILGIMESAJ = "Zaman : " + CalveVik.led.TODATETIME(DT, DTINDEX, "TARIHSAAT").ToString("dd.MM.yyyy HH:mm:ss") + '\n';
             if (CalveVik.led.TOBOOL(DT, DTINDEX, "BEKLEME"))
             {
-                CalveVik.led.TODATETIME(DT, DTINDEX, "TARIHSAAT");
-                CalveVik.led.TODATETIME(DT, DTINDEX, "BEKLEMEBITISZAMAN");
                 BILGIMESAJ = BILGIMESAJ + "Son Yolculuk Mesafesi : " + CalveVik.led.TOINT(DT, DTINDEX, "ARAMESAFE").ToString() + " km" + "\n";
                 BILGIMESAJ = BILGIMESAJ + "Toplam Mesafe : " + CalveVik.led.TOINT(DT, DTINDEX, "MESAFE").ToString() + " km";
             }

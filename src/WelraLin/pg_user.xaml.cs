@@ -3,11 +3,8 @@ using Xamarin.Forms.Xaml;
 using Xamarin.Forms;
 
 namespace WelraLin {
-    using System;
-    
-    
-    [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
-    public partial class pg_user : global::Xamarin.Forms.ContentPage {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class pg_user : ContentPage {
 
         public pg_user() {
             InitializeComponent();

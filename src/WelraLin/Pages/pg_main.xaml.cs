@@ -625,7 +625,7 @@ namespace WelraLin
 
         bool loadimagestreams()
         {
-            Assembly assembly = typeof(pg_main).GetTypeInfo().Assembly; assembly.GetManifestResourceNames();
+            Assembly assembly = typeof(pg_main).GetTypeInfo().Assembly;
             if (data.CONST_GETVALUE("SETTINGS_IMAGESIZES", "") == "48")
             {
                 IMG_G_M000 = assembly.GetManifestResourceStream("WelraLin.images.G_M000_48.png");
