@@ -8,7 +8,7 @@ using Xunit;
 
 namespace WelraLin.Tests
 {
-    // J16: the CalveVik helper calls that no page makes yet, and the rules they rest on
+    // the CalveVik helper calls that no page makes yet, and the rules they rest on
     public class HelperTests
     {
         static T Done<T>(Task<T> task)
@@ -18,7 +18,7 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J16_dialogs_return_what_the_user_picked()
+        public void dialogs_return_what_the_user_picked()
         {
             using (var run = new AppRun())
             {
@@ -57,12 +57,12 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J16_clu_simple_lists_a_query_of_the_local_database()
+        public void clu_simple_lists_a_query_of_the_local_database()
         {
             using (var run = new AppRun())
             {
                 var nav = run.UI(() => Forms.TopPage.Navigation);
-                Assert.True(leddb.SETCONNECTION("J16_CLU"));
+                Assert.True(leddb.SETCONNECTION("CLU"));
                 leddb.DBEXECUTE("CREATE TABLE kart (ID integer, KOD text, ISIM text)");
                 for (int i = 1; i <= 25; i++) leddb.DBEXECUTE("INSERT INTO kart VALUES (" + i + ", 'K" + i + "', '" + (i == 7 ? "İSTANBUL Şube" : "Depo " + i) + "')");
 
@@ -87,7 +87,7 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J16_message_box_and_device_position()
+        public void message_box_and_device_position()
         {
             using (var run = new AppRun())
             {
@@ -129,11 +129,11 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J16_local_database_helpers()
+        public void local_database_helpers()
         {
             using (var run = new AppRun())
             {
-                Assert.True(leddb.SETCONNECTION("J16_DB"));
+                Assert.True(leddb.SETCONNECTION("DB"));
                 Assert.False(leddb.SCHEMA_TABLEEXISTS("arac"));
                 Assert.True(leddb.DBEXECUTE("CREATE TABLE arac (ID integer PRIMARY KEY AUTOINCREMENT, KOD text, HIZ float, KONTAK bit, TARIHSAAT datetime)"));
                 Assert.True(leddb.SCHEMA_TABLEEXISTS("arac"));

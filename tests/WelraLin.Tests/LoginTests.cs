@@ -9,7 +9,7 @@ using Xunit;
 
 namespace WelraLin.Tests
 {
-    // J1 start, J2 login, J14 user page, J15 session taken over by another login
+    // start, login, user page, session taken over by another login
     public class LoginTests
     {
         const string PASSWORDKEY = "WELRALIN_REMEMBERME_PASSWORD";
@@ -19,7 +19,7 @@ namespace WelraLin.Tests
         static string Udid(AppRun run) => ServerValue(run, "SELECT UDID FROM kullanici WHERE ID = 1") as string;
 
         [Fact]
-        public void J1_start_shows_login_and_remembers_the_last_login()
+        public void start_shows_login_and_remembers_the_last_login()
         {
             using (var run = new AppRun())
             {
@@ -49,7 +49,7 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J2_login_checks_fields_refusal_then_opens_the_main_screen()
+        public void login_checks_fields_refusal_then_opens_the_main_screen()
         {
             using (var run = new AppRun())
             {
@@ -80,7 +80,7 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J14_user_page_shows_user_changes_password_and_logs_out()
+        public void user_page_shows_user_changes_password_and_logs_out()
         {
             using (var run = new AppRun())
             {
@@ -129,7 +129,7 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J15_login_elsewhere_ends_the_session_at_the_next_refresh()
+        public void login_elsewhere_ends_the_session_at_the_next_refresh()
         {
             using (var run = new AppRun())
             {

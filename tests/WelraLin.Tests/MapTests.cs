@@ -11,7 +11,7 @@ using Xunit;
 
 namespace WelraLin.Tests
 {
-    // J3 main map, J4 vehicle list, J5 detail panel, J17 opened push notification
+    // main map, vehicle list, detail panel, opened push notification
     public class MapTests
     {
         // seed facts: what each vehicle is doing when the server starts (status text start, icon)
@@ -51,7 +51,7 @@ namespace WelraLin.Tests
             "(SELECT ID FROM konum WHERE ARACID = k.ARACID ORDER BY TARIHSAAT DESC, ID DESC LIMIT 1)")[0][0]);
 
         [Fact]
-        public void J3_main_map_shows_pins_counts_and_refreshes()
+        public void main_map_shows_pins_counts_and_refreshes()
         {
             using (var run = new AppRun())
             {
@@ -102,7 +102,7 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J4_vehicle_list_searches_filters_and_shows_the_tapped_vehicle()
+        public void vehicle_list_searches_filters_and_shows_the_tapped_vehicle()
         {
             using (var run = new AppRun())
             {
@@ -165,7 +165,7 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J5_detail_panel_shows_the_tapped_vehicle_and_follows_it()
+        public void detail_panel_shows_the_tapped_vehicle_and_follows_it()
         {
             using (var run = new AppRun())
             {
@@ -205,7 +205,7 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J17_opened_notification_shows_its_vehicle()
+        public void opened_notification_shows_its_vehicle()
         {
             using (var run = new AppRun())
             {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace WelraLin.Tests;
 
-// J6 a vehicle's options, J7 one day's route, J8 the date-distance report, J9 the date-range route
+// a vehicle's options, one day's route, the date-distance report, the date-range route
 public class RouteTests
 {
     static DateTime Day(int before) => DateTime.Today.AddDays(-before);
@@ -128,7 +128,7 @@ public class RouteTests
     static string NoMovementInfo(int before) => "Tarih Aralığı : " + D(before) + "-" + D(before) + "\nHareket Bilgisi Bulunamadı";
 
     [Fact]
-    public void J06_vehicle_options_route_navigation_link_and_notifications()
+    public void vehicle_options_route_navigation_link_and_notifications()
     {
         using var run = new AppRun();
         var main = run.LoggedIn();
@@ -181,7 +181,7 @@ public class RouteTests
     }
 
     [Fact]
-    public void J07_day_route_with_flags_info_and_day_choice()
+    public void day_route_with_flags_info_and_day_choice()
     {
         using var run = new AppRun();
         var main = run.LoggedIn();
@@ -217,7 +217,7 @@ public class RouteTests
     }
 
     [Fact]
-    public void J08_date_distance_report_sorts_searches_and_opens_days()
+    public void date_distance_report_sorts_searches_and_opens_days()
     {
         using var run = new AppRun();
         var main = run.LoggedIn();
@@ -260,7 +260,7 @@ public class RouteTests
     }
 
     [Fact]
-    public void J09_date_range_route_with_stops_and_options()
+    public void date_range_route_with_stops_and_options()
     {
         using var run = new AppRun();
         var main = run.LoggedIn();

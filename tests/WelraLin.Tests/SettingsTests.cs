@@ -9,11 +9,11 @@ using Xunit;
 
 namespace WelraLin.Tests
 {
-    // J10 notifications, J11 map settings, J12 notification settings, J13 sent links: from the main page's toolbar
+    // notifications, map settings, notification settings, sent links: from the main page's toolbar
     public class SettingsTests
     {
         [Fact]
-        public void J10_notifications_list_filters_and_pull_to_refresh()
+        public void notifications_list_filters_and_pull_to_refresh()
         {
             using (var run = new AppRun())
             {
@@ -43,7 +43,7 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J11_map_settings_apply_to_the_map_and_are_kept_for_the_next_login()
+        public void map_settings_apply_to_the_map_and_are_kept_for_the_next_login()
         {
             using (var run = new AppRun())
             {
@@ -75,7 +75,7 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J12_notification_settings_per_type_saved_to_the_server_and_shown()
+        public void notification_settings_per_type_saved_to_the_server_and_shown()
         {
             using (var run = new AppRun())
             {
@@ -118,7 +118,7 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J12_stored_settings_are_read_turned_off_and_ruled_outside_hours()
+        public void stored_settings_are_read_turned_off_and_ruled_outside_hours()
         {
             using (var run = new AppRun())
             {
@@ -155,7 +155,7 @@ namespace WelraLin.Tests
         }
 
         [Fact]
-        public void J13_sent_links_listed_and_deactivated()
+        public void sent_links_listed_and_deactivated()
         {
             using (var run = new AppRun())
             {
