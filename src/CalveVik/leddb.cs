@@ -248,6 +248,7 @@ namespace CalveVik
         static DataTable DBBULKINSERT_deletenonexistingcols(DataTable dt, string tablename)
         {
             DataTable dtsrc = leddb.DBQUERY("select * from " + tablename + " where 0=1 LIMIT 0");
+            if (dtsrc == null) return dt;
             for (int c = dt.Columns.Count - 1; c >= 0; c--)
             {
                 bool found = false;
@@ -562,8 +563,7 @@ namespace CalveVik
             string sql = "CREATE TABLE IF NOT EXISTS " + TABLENAME + " (\n";
             sql = sql + fldlist + "\n)";
 
-            leddb.DBEXECUTE(sql);
-            return true;
+            return leddb.DBEXECUTE(sql);
         }
 
         public static bool ALTERTABLE_ADDFIELD(string TABLENAME, string FIELDNAME, string TYPE)

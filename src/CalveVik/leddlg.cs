@@ -14,6 +14,8 @@ namespace CalveVik
         {
             WAIT_TRANSLAYOUT.IsVisible = false;
             WAIT_FRAMELAYOUT.IsVisible = false;
+            (WAIT_TRANSLAYOUT.Parent as RelativeLayout)?.Children.Remove(WAIT_TRANSLAYOUT);
+            (WAIT_FRAMELAYOUT.Parent as RelativeLayout)?.Children.Remove(WAIT_FRAMELAYOUT);
         }
         public static async void WAIT_SHOW(ContentPage OWNERPAGE, string MESSAGE = "Lütfen Bekleyin")
         {
@@ -70,7 +72,7 @@ namespace CalveVik
 
 
             Func<RelativeLayout, double> getBoxWidth = p => WAIT_FRAMELAYOUT.Measure((OWNER as RelativeLayout).Width, (OWNER as RelativeLayout).Height, MeasureFlags.None).Request.Width;
-            Func<RelativeLayout, double> getBoxHeight = p => WAIT_FRAMELAYOUT.Measure((OWNER as RelativeLayout).Height, (OWNER as RelativeLayout).Height, MeasureFlags.None).Request.Height;
+            Func<RelativeLayout, double> getBoxHeight = p => WAIT_FRAMELAYOUT.Measure((OWNER as RelativeLayout).Width, (OWNER as RelativeLayout).Height, MeasureFlags.None).Request.Height;
 
             (OWNER as RelativeLayout).Children.Add(WAIT_FRAMELAYOUT,
                                     Constraint.RelativeToParent((RelativeLayout parent) => {
@@ -119,6 +121,8 @@ namespace CalveVik
 
                 MESSAGE_TRANSLAYOUT.IsVisible = false;
                 MESSAGE_FRAMELAYOUT.IsVisible = false;
+                (OWNER as RelativeLayout).Children.Remove(MESSAGE_TRANSLAYOUT);
+                (OWNER as RelativeLayout).Children.Remove(MESSAGE_FRAMELAYOUT);
 
                 tcs.SetResult(true);
             };
@@ -160,7 +164,7 @@ namespace CalveVik
                                         );
 
             Func<RelativeLayout, double> getBoxWidth = p => MESSAGE_FRAMELAYOUT.Measure((OWNER as RelativeLayout).Width, (OWNER as RelativeLayout).Height, MeasureFlags.None).Request.Width;
-            Func<RelativeLayout, double> getBoxHeight = p => MESSAGE_FRAMELAYOUT.Measure((OWNER as RelativeLayout).Height, (OWNER as RelativeLayout).Height, MeasureFlags.None).Request.Height;
+            Func<RelativeLayout, double> getBoxHeight = p => MESSAGE_FRAMELAYOUT.Measure((OWNER as RelativeLayout).Width, (OWNER as RelativeLayout).Height, MeasureFlags.None).Request.Height;
 
             (OWNER as RelativeLayout).Children.Add(MESSAGE_FRAMELAYOUT,
                                         Constraint.Constant(25),

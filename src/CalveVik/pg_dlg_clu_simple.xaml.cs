@@ -16,6 +16,7 @@ namespace CalveVik
         DataTable DT; List<GROUP> rowlistgr = null; List<DataRow> rowlist = null;
         int TIMERINDEX = 0;
         static DataRow SELECTION;
+        bool CLOSING = false;
 
         pg_dlg_clu_simple.SHOWSEARCH CLU_SHOWSEARCH = SHOWSEARCH.AUTO;
         public enum SHOWSEARCH
@@ -67,6 +68,7 @@ namespace CalveVik
         }
         async void backclicked()
         {
+            if (CLOSING) return; CLOSING = true;
             await Navigation.PopModalAsync(true);
             tcs.SetResult(false); //Iptal Edildi                                                                       
         }
@@ -205,6 +207,7 @@ namespace CalveVik
 
         private async void LstView_ItemTapped(object sender, ItemTappedEventArgs e)
         {
+            if (CLOSING) return; CLOSING = true;
             SELECTION = (e.Item as DataRow);
             await Navigation.PopModalAsync(true);
             tcs.SetResult(true); //SEÇİM TAMAM

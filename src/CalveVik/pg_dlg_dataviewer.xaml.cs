@@ -12,6 +12,7 @@ namespace CalveVik
     {
         List<DataRow> rowlist;
         public TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
+        bool CLOSING = false;
 
         public pg_dlg_dataviewer(DataTable DT)
         {
@@ -53,8 +54,14 @@ namespace CalveVik
             rowlist = led.TOLISTVIEWSOURCE(_DT);
             lstView.ItemsSource = rowlist;
         }
+        protected override bool OnBackButtonPressed()
+        {
+            Btn_back_Clicked(btn_back, null);
+            return true;
+        }
         private async void Btn_back_Clicked(object sender, EventArgs e)
         {
+            if (CLOSING) return; CLOSING = true;
             await this.Navigation.PopModalAsync();
             tcs.SetResult(false);
         }

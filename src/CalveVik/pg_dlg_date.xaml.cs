@@ -21,6 +21,7 @@ namespace CalveVik
 
 		static DateTime RESULT = DateTime.Today;
 		public TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
+		bool CLOSING = false;
 
 		public static Task<bool> EXEC(string CAPTION, DateTime DEF, INavigation NAVIGATION)
 		{
@@ -36,14 +37,21 @@ namespace CalveVik
 
 		async void Btn_ok_Clicked(object sender, EventArgs e)
 		{
+			if (CLOSING) return; CLOSING = true;
 			RESULT = edt_date.Date;
 			await Navigation.PopModalAsync();
 			tcs.SetResult(true);
 		}
 		async void Btn_back_Clicked(object sender, EventArgs e)
 		{
+			if (CLOSING) return; CLOSING = true;
 			await Navigation.PopModalAsync();
 			tcs.SetResult(false);
+		}
+		protected override bool OnBackButtonPressed()
+		{
+			Btn_back_Clicked(btn_back, null);
+			return true;
 		}
 
 	}

@@ -11,6 +11,7 @@ namespace CalveVik
         private static DateTime RESULT1 = DateTime.Today;
         private static DateTime RESULT2 = DateTime.Today;
         public TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
+        bool CLOSING = false;
 
         public pg_dlg_dateinterval(string CAPTION1, string CAPTION2, DateTime DATE1, DateTime DATE2)
         {
@@ -46,6 +47,7 @@ namespace CalveVik
 
         private async void Btn_ok_Clicked(object sender, EventArgs e)
         {
+            if (CLOSING) return; CLOSING = true;
             RESULT1 = edt_date1.Date;
             RESULT2 = edt_date2.Date;
 
@@ -56,9 +58,16 @@ namespace CalveVik
 
         private async void Btn_back_Clicked(object sender, EventArgs e)
         {
+            if (CLOSING) return; CLOSING = true;
             await Navigation.PopModalAsync();
 
             tcs.SetResult(false);
+        }
+
+        protected override bool OnBackButtonPressed()
+        {
+            Btn_back_Clicked(btn_back, null);
+            return true;
         }
     }
 }

@@ -87,6 +87,9 @@ namespace WelraLin.Tests
             if (element is ImageButton) ((ImageButton)element).SendClicked(); else ((Button)element).SendClicked();
         });
 
+        // a second tap before the page has gone
+        public void ClickTwice(Page page, string button) => UI(() => { Click(page, button); Click(page, button); });
+
         public void Type(Page page, string entry, string text) => UI(() => page.FindByName<Entry>(entry).Text = text);
 
         public string Text(Page page, string label) => UI(() => page.FindByName<Label>(label).Text);

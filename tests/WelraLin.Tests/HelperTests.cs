@@ -33,8 +33,19 @@ namespace WelraLin.Tests
                 Assert.True(Done(date));
                 Assert.Equal(new DateTime(2026, 3, 9), pg_dlg_date.GETRESULT());
                 date = run.UI(() => pg_dlg_date.EXEC("Rapor Tarihi", DateTime.Today, nav));
-                run.Click(run.TopIs<pg_dlg_date>(), "btn_back");
+                ClosedOnce(run, () => run.ClickTwice(run.TopIs<pg_dlg_date>(), "btn_back"));
                 Assert.False(Done(date));
+                date = run.UI(() => pg_dlg_date.EXEC("Rapor Tarihi", DateTime.Today, nav));
+                page = run.TopIs<pg_dlg_date>();
+                run.UI(() => page.SendBackButtonPressed());
+                Assert.False(Done(date));
+                var range = run.UI(() => pg_dlg_dateinterval.EXEC("Başlangıç", "Bitiş", DateTime.Today, DateTime.Today, nav));
+                ClosedOnce(run, () => run.ClickTwice(run.TopIs<pg_dlg_dateinterval>(), "btn_ok"));
+                Assert.True(Done(range));
+                range = run.UI(() => pg_dlg_dateinterval.EXEC("Başlangıç", "Bitiş", DateTime.Today, DateTime.Today, nav));
+                var rangepage = run.TopIs<pg_dlg_dateinterval>();
+                run.UI(() => rangepage.SendBackButtonPressed());
+                Assert.False(Done(range));
 
                 var table = new DataTable();
                 table.Columns.Add("KOD", typeof(string));
@@ -45,15 +56,24 @@ namespace WelraLin.Tests
                 var view = run.TopIs<pg_dlg_dataviewer>();
                 Assert.Equal(new[] { "Row : 0\nKOD : A1\nADET : 3", "Row : 1\nKOD : B2\nADET : NULL" }, run.Rows(view));
                 Assert.Equal("2 Satır", run.Text(view, "lbl_alttoplam"));
-                run.Click(view, "btn_back");
+                ClosedOnce(run, () => run.ClickTwice(view, "btn_back"));
                 Assert.False(Done(viewer));
-                run.UI(() => pg_dlg_dataviewer.OPEN(table.Clone(), nav));
+                viewer = run.UI(() => pg_dlg_dataviewer.OPEN(table.Clone(), nav));
                 view = run.TopIs<pg_dlg_dataviewer>();
                 Assert.Equal(new[] { "KOD\nADET" }, run.Rows(view));
                 run.UI(() => view.SendBackButtonPressed());
+                Assert.False(Done(viewer));
                 run.UI(() => pg_dlg_dataviewer.OPEN(null, nav));
                 Assert.Equal("Tablo Yok!", run.Text(run.TopIs<pg_dlg_dataviewer>(), "lbl_alttoplam"));
             }
+        }
+
+        // a second tap before the dialog has gone closes nothing more and fails nothing
+        static void ClosedOnce(AppRun run, Action taps)
+        {
+            taps();
+            Assert.IsType<pg_login>(run.Top);
+            Assert.Empty(Forms.Errors);
         }
 
         [Fact]
@@ -72,7 +92,8 @@ namespace WelraLin.Tests
                 Assert.True(run.UI(() => page.FindByName<Frame>("grp_search").IsVisible));
                 run.Type(page, "edt_search", "istanbul");
                 run.Until(() => page.FindByName<Label>("lbl_rowcount").Text == "25 Satır / 1 Görünen", "arama");
-                run.Tap(page, run.Items(page).Single());
+                var item = run.Items(page).Single();
+                ClosedOnce(run, () => run.UI(() => { run.Tap(page, item); run.Tap(page, item); }));
                 Assert.True(Done(pick));
                 Assert.Equal(7, pg_dlg_clu_simple.GETRESULTINT("ID"));
                 Assert.Equal("İSTANBUL Şube", pg_dlg_clu_simple.GETRESULTSTR("ISIM"));
@@ -81,7 +102,7 @@ namespace WelraLin.Tests
                 page = run.TopIs<pg_dlg_clu_simple>();
                 Assert.Equal(new[] { "Depo 1", "Depo 2", "Depo 3" }, run.Items(page).Cast<GROUP>().Select(g => g.GROUPNAME));
                 Assert.False(run.UI(() => page.FindByName<Frame>("grp_search").IsVisible));
-                run.Click(page, "btn_back");
+                ClosedOnce(run, () => run.ClickTwice(page, "btn_back"));
                 Assert.False(Done(pick));
             }
         }
@@ -92,12 +113,16 @@ namespace WelraLin.Tests
             using (var run = new AppRun())
             {
                 var page = run.TopIs<pg_login>();
+                int children = run.UI(() => ((RelativeLayout)page.Content).Children.Count);
                 var message = run.UI(() => leddlg.MESSAGE(page, "Kayıt tamamlandı"));
                 Frame box = run.UI(() => ((RelativeLayout)page.Content).Children.OfType<Frame>().Last());
                 Assert.Contains("Kayıt tamamlandı", run.UI(() => AppRun.Texts(box)));
                 Assert.False(message.IsCompleted);
                 run.UI(() => Descendant<Button>(box, b => b.Text == "Tamam").SendClicked());
                 Assert.False(run.UI(() => box.IsVisible));
+                Assert.Equal(children, run.UI(() => ((RelativeLayout)page.Content).Children.Count));
+                run.UI(() => { leddlg.WAIT_SHOW(page); leddlg.WAIT_CLOSE(); });
+                Assert.Equal(children, run.UI(() => ((RelativeLayout)page.Content).Children.Count));
                 Assert.True(Done(message));
 
                 var device = Xamarin.Essentials.Geolocation.DeviceLocation;
@@ -175,6 +200,11 @@ namespace WelraLin.Tests
                 bulk.Rows.Add("35 ZZ 9", "y");
                 Assert.True(leddb.DBBULKINSERT(bulk, "arac"));
                 Assert.Equal(3, leddb.DBQUERY("SELECT * FROM arac").Rows.Count);
+                Assert.False(leddb.DBBULKINSERT(bulk, "yok"));
+                Assert.StartsWith("DBBULKINSERTERR", leddb.ERRORMSG);
+                leddb.CREATETABLE_ADDFIELD("ID", "int", false, true);
+                Assert.False(leddb.CREATETABLE("hatali", false));
+                run.Answer("SQLite Hatası", "Tamam");
 
                 Assert.True(leddb.ALTERTABLE_ADDFIELD("arac", "SICAKLIK", "int"));
                 Assert.False(leddb.ALTERTABLE_ADDFIELD("arac", "SICAKLIK", "int"));
