@@ -26,7 +26,7 @@ namespace WelraLin
             lstView.IsRefreshing = false;
         }
 
-        async void load()
+        async System.Threading.Tasks.Task load()
         {
             lstView.IsRefreshing = true;
 
@@ -151,10 +151,10 @@ namespace WelraLin
         {
         }
 
-        void LstView_Refreshing(object sender, EventArgs e)
+        async void LstView_Refreshing(object sender, EventArgs e)
         {
             lstView.IsRefreshing = true;
-            load();
+            await load();
             lstView.IsRefreshing = false;
         }
     }

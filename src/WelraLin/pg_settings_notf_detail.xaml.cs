@@ -132,6 +132,7 @@ namespace WelraLin
 
     private void Btn_back_Clicked(object sender, EventArgs e)
     {
+      if (tcs.Task.IsCompleted) { return; }
       RESULT_GONDER = chk_bildirimgonder.IsToggled;
 
       if (cmb_bildirimsesi.SelectedIndex == 0) { RESULT_SES = "N0"; }
@@ -156,6 +157,7 @@ namespace WelraLin
       }
 
 
+      PLAYER.Dispose();
       tcs.SetResult(true);
       Navigation.PopModalAsync(true);
     }

@@ -1,10 +1,10 @@
 // Stand-in for Xam.Plugin.SimpleAudioPlayer (not served by NuGet here; no sound device):
-// it loads, plays and stops without sound.
+// it loads, plays, stops and is released without sound.
 using System;
 
 namespace Plugin.SimpleAudioPlayer
 {
-    public interface ISimpleAudioPlayer
+    public interface ISimpleAudioPlayer : IDisposable
     {
         event EventHandler PlaybackEnded;
         bool IsPlaying { get; }
@@ -32,6 +32,8 @@ namespace Plugin.SimpleAudioPlayer
             public void Play() => IsPlaying = loadedFile != null;
 
             public void Stop() => IsPlaying = false;
+
+            public void Dispose() { Stop(); loadedFile = null; }
         }
     }
 }

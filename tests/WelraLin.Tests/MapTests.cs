@@ -98,6 +98,16 @@ namespace WelraLin.Tests
                 Assert.Equal(run.UI(() => IconOf(main, pin2.Icon.Stream)) + "_48", row2.IMAGE);
                 Assert.Equal(new[] { "34 FLT 101", "34 FLT 102" }, run.Items(menu).Cast<pg_main_menu.tLISTITEM>().Select(r => r.KOD).OrderBy(k => k));
                 Assert.Equal(vehicles.Count + " Araç / 2 Görünen", run.Text(menu, "lbl_rowcount"));
+
+                // a refresh that fails leaves the last time as it was: the next one takes what came before the failure
+                run.ServerQuery("ALTER TABLE arac RENAME TO arac_gecici");
+                var failed = run.Shown("Sunucu Bağlantısı");
+                run.ServerQuery("INSERT INTO konum(ARACID,TARIHSAAT,LAT,LNG,HIZ,KONTAK) VALUES(3,@p0,40.5,29.5,20,1)",
+                    DateTime.Now.AddSeconds(-3).ToString("yyyy-MM-dd HH:mm:ss"));
+                run.ServerQuery("ALTER TABLE arac_gecici RENAME TO arac");
+                run.UI(() => failed.Answer("Tamam"));
+                var pin3 = pins.Single(p => p.Label == "34 FRG 203");
+                run.Until(() => pin3.Position == new Position(40.5, 29.5), "başarısız yenilemeden önceki konum alındı", 25);
             }
         }
 

@@ -36,8 +36,10 @@ namespace WelraLin.Tests
 
                 run.ServerQuery("INSERT INTO bildirim (ARACID, TARIHSAAT, TIP, ACIKLAMA) VALUES (1, @p0, 'K0', 'Yeni Kontak Açıldı')",
                     Db(DateTime.Now));
-                run.UI(() => page.FindByName<ListView>("lstView").SendRefreshing());
+                var listview = run.Find<ListView>(page, "lstView");
+                Assert.True(run.UI(() => { listview.SendRefreshing(); return listview.IsRefreshing; }), "yüklenirken yenileme simgesi döner");
                 Shows(run, page, Newest(run, 50, vehicle: 1), "çekince yenilendi");
+                Assert.False(run.UI(() => listview.IsRefreshing));
                 Assert.EndsWith("| Dağıtım Aracı 1 | Yeni Kontak Açıldı", run.Rows(page)[0]);
             }
         }
@@ -102,7 +104,11 @@ namespace WelraLin.Tests
                     detail.FindByName<TimePicker>("edt_zamanaraligi_saat2").Time = TimeSpan.FromHours(18);
                 });
                 Assert.Equal("Şu Saatler Arasında Gönder", run.UI(() => detail.FindByName<Picker>("cmb_zamanaraligi").SelectedItem));
-                run.Click(detail, "btn_back");
+                run.Click(detail, "btn_bildirimsesi_play");
+                var player = (Plugin.SimpleAudioPlayer.ISimpleAudioPlayer)typeof(pg_settings_notf_detail).GetField("PLAYER", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(detail);
+                run.ClickTwice(detail, "btn_back");
+                Assert.False(run.UI(() => player.IsPlaying), "sayfa kapanınca ses durur");
+                Assert.Same(vehicle, run.TopIs<pg_settings_notf>());
                 run.Until(() => vehicle.FindByName<Label>("lbl_kontakacildi_detay").Text == "Açık, Kısa Ton 1, 08:00-18:00", "tip satırı");
                 Assert.Equal("Açık", run.UI(() => vehicle.FindByName<Button>("btn_kontakacildi").Text));
 

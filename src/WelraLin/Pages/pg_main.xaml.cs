@@ -509,12 +509,13 @@ namespace WelraLin
             this.REFRESHBUSY = true;
             CalveVik.ledws.CLEARPARAMETER();
             CalveVik.ledws.ADDPARAMETER("MAXTARIHSAAT", MAXDATETIME);
-            MAXDATETIME = DateTime.Now;
+            DateTime CALLDATETIME = DateTime.Now;
 
             DataTable _DT = await CalveVik.ledws.CALLASYNC("GUNCELKONUM");
 
 
             if (_DT == null) { this.REFRESHBUSY = false; return; }
+            MAXDATETIME = CALLDATETIME;
 
             CalveVik.leddb.SAVE_INIT();
             CalveVik.leddb.SAVE_ADDVALUE("ROWCOUNT", _DT.Rows.Count);
